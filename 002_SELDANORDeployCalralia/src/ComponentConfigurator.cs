@@ -12,6 +12,7 @@ namespace SELDANOR.Deploy.Calralia
     using SELDANOR.Platform.Entities.Deployment;
     using SELDANOR.Platform.Entities.Deployment.Requests;
     using System.Linq;
+    using Component = SELDANOR.Platform.Entities.Deployment.Component;
 
     /// <summary>
     /// Single lazily created instance. Settings loaded from the database are cached until

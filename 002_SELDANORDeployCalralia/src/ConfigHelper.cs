@@ -71,16 +71,15 @@ namespace SELDANOR.Deploy.Calralia
 	 /// <summary>
 	 /// Raises the process-wide transaction timeout ceiling by writing private TransactionManager
 	 /// fields through reflection. Marking the cached flag true stops the framework from re-reading
-	 /// the ceiling from config. If a field name is absent in the runtime, GetField returns null
-	 /// and SetValue throws.
+	 /// the ceiling from config. Mono has no cached flag and keeps the ceiling in maxTimeout.
 	 /// </summary>
 	 public static void SetTransactionTimeout(TimeSpan timeSpan)
 	 {
 		System.Type t = typeof(System.Transactions.TransactionManager);
 		System.Reflection.FieldInfo fi1 = t.GetField("_cachedMaxTimeout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-		System.Reflection.FieldInfo fi2 = t.GetField("_maximumTimeout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+		System.Reflection.FieldInfo fi2 = t.GetField("_maximumTimeout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static) ?? t.GetField("maxTimeout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
-		fi1.SetValue(null, true);
+		if (fi1 != null) fi1.SetValue(null, true);
 		fi2.SetValue(null, timeSpan);
 	 }
 	}

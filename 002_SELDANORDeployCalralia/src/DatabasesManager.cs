@@ -6,7 +6,6 @@ using System.Linq;
 using Microsoft.SqlServer.Dac;
 using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Data;
-using SELDANOR.Data.Common;
 using SELDANOR.Logger;
 using SELDANOR.Platform.Entities.Deployment;
 

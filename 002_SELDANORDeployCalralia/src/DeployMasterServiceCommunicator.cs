@@ -127,7 +127,7 @@ namespace SELDANOR.Deploy.Calralia
         {
             try
             {
-                DeployMasterServiceConsumer.DownloadFile(filePath);
+                DeployMasterServiceConsumer.DeleteFile(filePath);
             }
             catch (Exception ex)
             {

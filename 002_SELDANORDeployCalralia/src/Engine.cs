@@ -1,5 +1,4 @@
 using SELDANOR.APM.Agent.BL;
-using SELDANOR.APM.Agent.BL.Helpers;
 using SELDANOR.Common;
 using SELDANOR.Common.Extensions;
 using SELDANOR.Deploy.Calralia.ComponentInstallers;
@@ -22,6 +21,8 @@ using SELDANOR.Data;
 using System.Security.Policy;
 using SELDANOR.IIS;
 using System.Threading.Tasks;
+using Component = SELDANOR.Platform.Entities.Deployment.Component;
+using Environment = System.Environment;
 
 namespace SELDANOR.Deploy.Calralia
 {

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using SELDANOR.Common;
+using SELDANOR.Platform.Entities.Deployment;
 
 namespace SELDANOR.Deploy.Calralia.DL
 {
@@ -14,9 +16,42 @@ namespace SELDANOR.Deploy.Calralia.DL
 
         }
 
-        
+        /// <summary>
+        /// The databases of the companies marked for automatic update, with the instance, its user
+        /// and the password as stored (encoded).
+        /// </summary>
+        public List<CompanyDatabase> GetDatabasesToAutomaticallyUpdate()
+        {
+            return ToCompanyDatabases(DataContext.CompanyDatabases.Where(el => el.CompanyApplication.Company.AutomaticUpdate));
+        }
 
+        /// <summary>
+        /// As above, for the databases of one platform application only.
+        /// </summary>
+        public List<CompanyDatabase> GetDatabasesToAutomaticallyUpdate(Guid platformApplicationId)
+        {
+            return ToCompanyDatabases(DataContext.CompanyDatabases.Where(el => el.CompanyApplication.Company.AutomaticUpdate && el.CompanyApplication.ApplicationId == platformApplicationId));
+        }
 
+        /// <summary>
+        /// The company that owns the database with this name; Guid.Empty when none does.
+        /// </summary>
+        public Guid GetCompanyIdByDatabase(string database)
+        {
+            return DataContext.CompanyDatabases.Where(el => el.DatabaseName == database).Select(el => el.CompanyApplication.CompanyId).FirstOrDefault();
+        }
+
+        private static List<CompanyDatabase> ToCompanyDatabases(IQueryable<CompanyDatabas> databases)
+        {
+            return databases.Select(el => new CompanyDatabase
+            {
+                CompanyId = el.CompanyApplication.CompanyId,
+                Instance = el.Instance.Name,
+                Database = el.DatabaseName,
+                Username = el.Instance.Username,
+                Password = el.Instance.Password
+            }).ToList();
+        }
 
         /// <summary>
         /// Returns the first database of either of the two applications below; with both present,

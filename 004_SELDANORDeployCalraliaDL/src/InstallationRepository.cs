@@ -1,4 +1,3 @@
-using SELDANOR.Data.Repository;
 using SELDANOR.Platform.Entities.Deployment;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace SELDANOR.Deploy.Calralia.DL
 {
-    public class SettingsRepository : SELDANOR.Data.Repository.BasicRepository
+    public class SettingsRepository : BasicRepository
     {
         public SettingsRepository(string connectionString) : base(connectionString) { }
 

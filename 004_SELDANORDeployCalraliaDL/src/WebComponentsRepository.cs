@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace SELDANOR.Deploy.Calralia.DL
 {
-    public class WebComponentsRepository : SELDANOR.Data.Repository.BasicRepository
+    public class WebComponentsRepository : BasicRepository
     {
         public WebComponentsRepository(string connectionString) : base(connectionString) { }
 

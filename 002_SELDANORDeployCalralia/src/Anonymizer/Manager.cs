@@ -1,6 +1,5 @@
 using SELDANOR.Data;
 using SELDANOR.Logger;
-using SELDANOR.Security.BL;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -4,7 +4,7 @@ using System.Linq;
 using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
 using IISManager = SELDANOR.IIS.IISManager;
-using DatabasesManager = SELDANOR.Deploy.Calralia.DacPac.DL.DatabasesManager;
+using DatabasesManager = SELDANOR.Deploy.Calralia.DatabasesManager;
 using SELDANOR.Data;
 using SELDANOR.Deploy.Calralia.DacPac.DL;
 using SELDANOR.Common;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SELDANOR.DacPac;
 using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
-using SELDANOR.DacPac.Entities;
 using SELDANOR.Data;
 using SELDANOR.Logger;
 using System.Data.SqlClient;

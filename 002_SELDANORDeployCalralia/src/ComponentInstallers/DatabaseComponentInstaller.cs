@@ -6,13 +6,13 @@ using System.Transactions;
 using SELDANOR.Common;
 using SELDANOR.Common.Extensions;
 using SELDANOR.Data;
-using SELDANOR.Data.Entities;
 using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Logger;
 using SELDANOR.Platform.Entities;
 using SELDANOR.Platform.Entities.Constants;
 using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
+using Component = SELDANOR.Platform.Entities.Deployment.Component;
 
 namespace SELDANOR.Deploy.Calralia.ComponentInstallers
 {

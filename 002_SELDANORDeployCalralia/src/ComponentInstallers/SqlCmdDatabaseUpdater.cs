@@ -10,6 +10,7 @@ using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Logger;
 using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
+using Component = SELDANOR.Platform.Entities.Deployment.Component;
 
 namespace SELDANOR.Deploy.Calralia.ComponentInstallers
 {

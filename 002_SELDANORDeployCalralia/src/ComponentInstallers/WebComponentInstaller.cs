@@ -14,8 +14,10 @@ using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
 using SELDANOR.Platform.Entities.IIS;
 using SELDANOR.IIS;
-using WindowsServicesHelper = SELDANOR.WindowsServices.Helper;
+using WindowsServicesHelper = SELDANOR.Deploy.Calralia.WindowsServicesHelper;
 using ApplicationPool = SELDANOR.Platform.Entities.IIS.ApplicationPool;
+using Component = SELDANOR.Platform.Entities.Deployment.Component;
+using Environment = System.Environment;
 
 namespace SELDANOR.Deploy.Calralia.ComponentInstallers
 {

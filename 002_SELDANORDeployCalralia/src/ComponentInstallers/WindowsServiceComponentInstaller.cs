@@ -7,6 +7,7 @@ using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Platform.Entities.Deployment.Requests;
 using SELDANOR.WindowsServices;
+using Component = SELDANOR.Platform.Entities.Deployment.Component;
 
 namespace SELDANOR.Deploy.Calralia.ComponentInstallers
 {

@@ -20,11 +20,11 @@ namespace SELDANOR.Deploy.Calralia.ComponentUninstallers
 
         public override void UninstallComponent(Component component)
         {
-            // The root site name must come from the Deploy.IISManager.RootSite setting. A blank
+            // The root site name must come from the Deploy.IIS.RootSite setting. A blank
             // value stops the uninstall before anything is removed.
             string siteName =
-                ComponentConfigurator.Instance.Settings.ContainsKey("Deploy.IISManager.RootSite")
-                    ? ComponentConfigurator.Instance.Settings["Deploy.IISManager.RootSite"]
+                ComponentConfigurator.Instance.Settings.ContainsKey("Deploy.IIS.RootSite")
+                    ? ComponentConfigurator.Instance.Settings["Deploy.IIS.RootSite"]
                     : null;
             if (string.IsNullOrWhiteSpace(siteName))
             {

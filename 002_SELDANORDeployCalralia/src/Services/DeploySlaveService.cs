@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using SELDANOR.Common;
 using SELDANOR.Data;
-using SELDANOR.Common.Consumers;
 using SELDANOR.Platform.Entities.Deployment.Requests;
 using SELDANOR.Platform.Entities.SettingsVerification;
-using SELDANOR.APM.Agent.BL.Sql;
 using SELDANOR.Logger;
 
 namespace SELDANOR.Deploy.Calralia.Services

@@ -1,13 +1,11 @@
 using SELDANOR.Automation.Sql;
 using SELDANOR.Common;
 using SELDANOR.Data;
-using SELDANOR.Data.Schema.Comparison;
 using SELDANOR.Deploy.Calralia;
 using SELDANOR.Logger;
 using SELDANOR.Platform.Entities.CopyAction;
 using SELDANOR.Platform.Entities.Deployment.Requests;
 using SELDANOR.Platform.Entities.Tasks;
-using SELDANOR.WindowsServices.Tasks.Data.BL;
 using System;
 using System.Security.Cryptography;
 using System.ServiceModel;

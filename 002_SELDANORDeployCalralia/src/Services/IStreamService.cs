@@ -7,13 +7,10 @@ using SELDANOR.Common;
 using SELDANOR.Logger;
 using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Security;
-using SELDANOR.DacPac.Data.BL;
-using SELDANOR.Data.Schema.Comparison;
 using SELDANOR.Automation.Sql;
 using System.IO.Compression;
 using SELDANOR.Data;
 using SELDANOR.Deploy.Calralia.Services;
-using SELDANOR.WindowsServices.Tasks.Data.BL;
 using System.Transactions;
 
 namespace SELDANOR.Deploy.Calralia.Services

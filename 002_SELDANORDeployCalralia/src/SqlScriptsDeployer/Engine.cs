@@ -12,6 +12,7 @@ using SELDANOR.Platform.Entities.Deployment;
 using SELDANOR.Deploy.Calralia.DL;
 using SELDANOR.Logger;
 using SELDANOR.Platform.Entities.SQL;
+using Instance = SELDANOR.Platform.Entities.SQL.Instance;
 
 namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
 {

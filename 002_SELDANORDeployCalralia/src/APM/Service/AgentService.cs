@@ -1,12 +1,5 @@
 using SELDANOR.Automation;
 using SELDANOR.Common;
-using SELDANOR.Deploy.Calralia.AgentProcess;
-using SELDANOR.Deploy.Calralia.APM.ConfigFile;
-using SELDANOR.Deploy.Calralia.ProcessDao;
-using SELDANOR.Deploy.Calralia.ProcessMonitor;
-using SELDANOR.Deploy.Calralia.ServerHardware;
-using SELDANOR.Platform.Entities.APM;
-using SELDANOR.Platform.Entities.EventLog;
 using SELDANOR.Platform.Entities.Hardware;
 using System.Net.NetworkInformation;
 using System.ServiceModel;

@@ -1,9 +1,6 @@
 using System.ServiceModel;
-using SELDANOR.Platform.Entities.APM;
 using SELDANOR.Common;
-using SELDANOR.Platform.Entities.EventLog;
 using SELDANOR.Automation;
-using SELDANOR.Deploy.Calralia.APM.ConfigFile;
 using SELDANOR.Platform.Entities.Hardware;
 
 namespace SELDANOR.Deploy.Calralia.APM.Service

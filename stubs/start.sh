@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts the Deploy Master stand-in and then the agent as a service under mono-service, both
+# working in run/ (made on first use, with empty admin databases from the shipped schemas).
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+export MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
+mkdir -p "$root/run/master/files"
+cd "$root/run"
+[ -f Admin.sqlite ] || sqlite3 Admin.sqlite < "$root/004_SELDANORDeployCalraliaDL/Model/AdminEntities.sql"
+[ -f Admin.deploy.sqlite ] || sqlite3 Admin.deploy.sqlite < "$root/003_SELDANORDeployCalraliaDacPacDL/Model/DeployEntities.sql"
+nohup mono "$root/stubs/DeployMaster/bin/Debug/DeployMaster.exe" serve master/files master/calls.log > master/master.out 2>&1 &
+echo $! > master/master.pid
+sleep 3
+mono-service -d:"$root/run" -l:"$root/run/agent.lock" "$root/002_SELDANORDeployCalralia/bin/Debug/SELDANOR.Deploy.Calralia.exe"
+echo "master pid $(cat master/master.pid), agent lock run/agent.lock; log run/logs/agent.log"
