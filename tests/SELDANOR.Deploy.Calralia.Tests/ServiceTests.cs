@@ -14,6 +14,11 @@ namespace SELDANOR.Deploy.Calralia.Tests
         [Fact]
         public void Service_start_opens_the_hosts_registers_with_the_master_and_stop_closes_them()
         {
+            // Under the test runner, Mono's web hosting replaces ConfigurationManager's configuration
+            // system when the webHttp endpoint opens (the service itself keeps its own file), so
+            // the runner's one is put back afterwards.
+            var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object runnerConfig = configSystem.GetValue(null);
             string folder = AgentTests.NewFolder();
             string calls = Path.Combine(folder, "calls.log");
             var master = new ServiceHost(new DeployMaster.DeployMasterService(folder, calls));
@@ -27,6 +32,7 @@ namespace SELDANOR.Deploy.Calralia.Tests
             try
             {
                 service.RunService();
+                configSystem.SetValue(null, runnerConfig);
                 Assert.Contains(File.ReadAllLines(calls), line => line.Contains(" GetServerId [\"" + Environment.MachineName + "\""));
 
                 var updater = new ChannelFactory<IUpdaterService>(new BasicHttpBinding(), "http://127.0.0.1:8104/UpdaterService/soap").CreateChannel();
@@ -39,6 +45,7 @@ namespace SELDANOR.Deploy.Calralia.Tests
             {
                 typeof(DeploySlaveWindowsService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
                 master.Close();
+                configSystem.SetValue(null, runnerConfig);
             }
 
             var closed = new ChannelFactory<IUpdaterService>(new BasicHttpBinding(), "http://127.0.0.1:8104/UpdaterService/soap").CreateChannel();
