@@ -1,55 +1,61 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.ServiceModel;
+using System.Net;
 using System.Threading;
-using SELDANOR.Deploy.Calralia.Services;
 using Xunit;
 
 namespace SELDANOR.Deploy.Calralia.Tests
 {
     public class ServiceTests
     {
+        private static string Repository(params string[] parts)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", Path.Combine(parts)));
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        private static Process Start(string program, string arguments, string folder)
+        {
+            var start = new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = folder };
+            start.EnvironmentVariables["PATH"] = Repository("stubs", "bin") + Path.PathSeparator + start.EnvironmentVariables["PATH"];
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(start);
+        }
+
         [Fact]
         public void Service_start_opens_the_hosts_registers_with_the_master_and_stop_closes_them()
         {
-            // Under the test runner, Mono's web hosting replaces ConfigurationManager's configuration
-            // system when the webHttp endpoint opens (the service itself keeps its own file), so
-            // the runner's one is put back afterwards.
-            var configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            object runnerConfig = configSystem.GetValue(null);
+            // Both run as their users run them, each a process of its own: the master stand-in, then
+            // the agent under mono-service.
             string folder = AgentTests.NewFolder();
             string calls = Path.Combine(folder, "calls.log");
-            var master = new ServiceHost(new DeployMaster.DeployMasterService(folder, calls));
-            master.AddServiceEndpoint(typeof(DeployMaster.IDeployMasterService), new BasicHttpBinding { TransferMode = TransferMode.Streamed }, "http://127.0.0.1:8100/DeployMasterService");
-            master.Open();
-            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin"));
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            File.Delete("cmd-calls.log");
-
-            var service = new DeploySlaveWindowsService();
+            var master = Start("mono", Repository("stubs", "DeployMaster", "bin", "Debug", "DeployMaster.exe") + " serve . calls.log", folder);
+            Thread.Sleep(3000);
+            var agent = Start("mono-service", "--no-daemon -d:" + folder + " -l:" + Path.Combine(folder, "agent.lock") + " " + Repository("002_SELDANORDeployCalralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe"), folder);
+            var web = new WebClient();
             try
             {
-                service.RunService();
-                configSystem.SetValue(null, runnerConfig);
-                Assert.Contains(File.ReadAllLines(calls), line => line.Contains(" GetServerId [\"" + Environment.MachineName + "\""));
+                Assert.True(WaitFor(() => File.Exists(calls) && File.ReadAllText(calls).Contains(" GetServerId [\"" + Environment.MachineName + "\""), 60));
+                Assert.Equal("\"1.0.0\"", web.DownloadString("http://127.0.0.1:8104/UpdaterService/web/GetInstalledVersion"));
+                web.DownloadString("http://127.0.0.1:8104/UpdaterService/web/Update");
+                string cmdCalls = Path.Combine(folder, "cmd-calls.log");
+                Assert.True(WaitFor(() => File.Exists(cmdCalls) && File.ReadAllText(cmdCalls).Contains("choco.exe upgrade rs-deploy-calralia -y"), 10));
 
-                var updater = new ChannelFactory<IUpdaterService>(new BasicHttpBinding(), "http://127.0.0.1:8104/UpdaterService/soap").CreateChannel();
-                Assert.Equal("1.0.0", updater.GetInstalledVersion());
-                updater.Update();
-                for (int i = 0; i < 50 && !File.Exists("cmd-calls.log"); i++) Thread.Sleep(100);
-                Assert.Contains("choco.exe upgrade rs-deploy-calralia -y", File.ReadAllText("cmd-calls.log"));
+                Process.Start("kill", "-TERM " + agent.Id).WaitForExit();
+                Assert.True(agent.WaitForExit(20000));
+                Assert.Throws<WebException>(() => web.DownloadString("http://127.0.0.1:8104/UpdaterService/web/IsWorking"));
             }
             finally
             {
-                typeof(DeploySlaveWindowsService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
-                master.Close();
-                configSystem.SetValue(null, runnerConfig);
+                if (!agent.HasExited) agent.Kill();
+                master.Kill();
             }
-
-            var closed = new ChannelFactory<IUpdaterService>(new BasicHttpBinding(), "http://127.0.0.1:8104/UpdaterService/soap").CreateChannel();
-            Assert.ThrowsAny<CommunicationException>(() => closed.IsWorking());
         }
     }
 }
