@@ -26,7 +26,7 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
         /// Relative path, so it resolves against the current working directory, not the
         /// executable's folder.
         /// </summary>
-        const string instancesFileName = @"content\SQLInstances.xml";
+        static readonly string instancesFileName = Path.Combine("content", "SQLInstances.xml");
 
         /// <summary>
         /// Returns the script paths as one comma-joined string of quoted absolute paths, e.g.

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using SELDANOR.Common;
+using SELDANOR.Data;
+using SELDANOR.Deploy.Calralia.Services;
+using SELDANOR.Platform.Entities.Deployment;
+using SELDANOR.Platform.Entities.SQL;
+using SELDANOR.Platform.Entities.Tasks;
+using Xunit;
+using DeployEngine = SELDANOR.Deploy.Calralia.SqlScriptsDeployer.Engine;
+using ReportGenerator = SELDANOR.Deploy.Calralia.SqlScriptsDeployer.ExcelGenerator;
+
+namespace SELDANOR.Deploy.Calralia.Tests
+{
+    public class DatabaseJobsTests
+    {
+        // Remote named pipes are refused at once under Mono, where a TCP target takes ~15 s to fail.
+        private static readonly ConnectionData Unreachable = new ConnectionData("np:nohost", "CompanyA", "sa", "x");
+
+        private static T CallPrivate<T>(string method, params object[] args)
+        {
+            try
+            {
+                return (T)typeof(DeployEngine).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new DeployEngine(), args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        [Fact]
+        public void GetScriptFilesJoined_quotes_drops_duplicates_and_refuses_missing_or_empty_files()
+        {
+            string folder = AgentTests.NewFolder();
+            string a = Path.Combine(folder, "a.sql"), b = Path.Combine(folder, "b.sql"), empty = Path.Combine(folder, "empty.sql");
+            File.WriteAllText(a, "select 1");
+            File.WriteAllText(b, "select 2");
+            File.WriteAllText(empty, " \n");
+
+            Assert.Equal("\"" + b + "\",\"" + a + "\"", CallPrivate<string>("GetScriptFilesJoined", b + "," + a + "," + b));
+            Assert.Contains("SQL:ScriptFiles", Assert.Throws<HandledException>(() => CallPrivate<string>("GetScriptFilesJoined", new object[] { null })).Message);
+            Assert.Contains("File not found", Assert.Throws<HandledException>(() => CallPrivate<string>("GetScriptFilesJoined", a + "," + Path.Combine(folder, "none.sql"))).Message);
+            Assert.Equal("Sql query is empty.", Assert.Throws<HandledException>(() => CallPrivate<string>("GetScriptFilesJoined", a + "," + empty)).Message);
+        }
+
+        [Fact]
+        public void Instances_file_gives_servers_with_their_databases_and_skips_comments()
+        {
+            string folder = AgentTests.NewFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "content"));
+            string file = Path.Combine(folder, "content", "SQLInstances.xml");
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                File.WriteAllText(file, "<SQLInstances><!-- c --><I server=\"s1\" user=\"u\" password=\"p\"><Databases><D>A</D><!-- c --><D>B</D></Databases></I><I server=\"s2\"><Databases /></I></SQLInstances>");
+                List<Instance> instances = CallPrivate<List<Instance>>("GetSqlDatabasesFromFile");
+                Assert.Equal(new[] { "s1", "s2" }, instances.Select(i => i.Name));
+                Assert.Equal("u", instances[0].User);
+                Assert.Equal(new[] { "A", "B" }, instances[0].Databases.Select(d => d.Name));
+                Assert.Null(instances[1].Databases);
+
+                File.WriteAllText(file, "<Other />");
+                Assert.Null(CallPrivate<List<Instance>>("GetSqlDatabasesFromFile"));
+
+                File.WriteAllText(file, "<SQLInstances><I server=\"s1\" /></SQLInstances>");
+                Assert.Equal("Instances file could not be processed.", Assert.Throws<HandledException>(() => CallPrivate<List<Instance>>("GetSqlDatabasesFromFile")).Message);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+
+        [Fact]
+        public void Report_has_a_header_and_one_row_per_database_with_its_error()
+        {
+            var instance = new Instance { Name = "s1" };
+            var set = new ScriptDeployResultSet
+            {
+                Results = new List<ScriptDeployResult>
+                {
+                    new ScriptDeployResult(instance, new Database { Name = "A" }),
+                    new ScriptDeployResult(instance, new Database { Name = "B" }) { Exception = new HandledException("Cannot connect") }
+                }
+            };
+            string file = Path.Combine(AgentTests.NewFolder(), "report.xlsx");
+
+            new ReportGenerator(set).Generate(file);
+            new ReportGenerator(new ScriptDeployResultSet()).Generate(file + "2");
+
+            Assert.False(File.Exists(file + "2"));
+            using (var document = SpreadsheetDocument.Open(file, false))
+            {
+                var rows = document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>()
+                    .Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.CellValue.Text.Trim()))).ToList();
+                Assert.Equal(new[] { "Instance|Database|Result|Error", "s1|A|Success|", "s1|B|Failed|Cannot connect" }, rows);
+            }
+        }
+
+        [Fact]
+        public void GenerateDatabasePackage_task_ends_Failed_with_the_error_logged_and_its_package_is_refused()
+        {
+            var service = new DatabaseService();
+            Guid taskId = service.GenerateDatabasePackage(Unreachable);
+
+            TaskProgress progress = null;
+            for (int i = 0; i < 100 && (progress = service.GetTaskStatus(taskId)).Status == TaskStatus.Running; i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            Assert.Equal(TaskStatus.Failed, progress.Status);
+            Assert.Equal("Calralia: Generating package...", progress.Logs.First().Message);
+            Assert.Equal(SELDANOR.Logger.LogEntryTypes.Error, progress.Logs.Last().Type);
+            Assert.Equal(progress.Logs.Skip(1).Select(l => l.Message), service.GetTaskStatus(taskId, 1).Logs.Select(l => l.Message));
+            Assert.Equal("Task was finished with error. No package was created.", Assert.Throws<HandledException>(() => DatabaseEngine.Instance.CanUseDatabasePackage(taskId)).Message);
+            Assert.Equal("Task was not identified.", Assert.Throws<HandledException>(() => DatabaseEngine.Instance.CanUseDatabasePackage(Guid.NewGuid())).Message);
+            Assert.Null(service.GetTaskStatus(Guid.NewGuid()));
+            Assert.False(service.HasFTPDatabasePackage(Guid.NewGuid()));
+        }
+    }
+}
