@@ -18,8 +18,15 @@ using ReportGenerator = SELDANOR.Deploy.Calralia.SqlScriptsDeployer.ExcelGenerat
 
 namespace SELDANOR.Deploy.Calralia.Tests
 {
-    public class DatabaseJobsTests
+    public class DatabaseJobsTests : IClassFixture<MasterFixture>
     {
+        private readonly MasterFixture master;
+
+        public DatabaseJobsTests(MasterFixture master)
+        {
+            this.master = master;
+        }
+
         // Remote named pipes are refused at once under Mono, where a TCP target takes ~15 s to fail.
         private static readonly ConnectionData Unreachable = new ConnectionData("np:nohost", "CompanyA", "sa", "x");
 
@@ -125,6 +132,39 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.Equal("Task was not identified.", Assert.Throws<HandledException>(() => DatabaseEngine.Instance.CanUseDatabasePackage(Guid.NewGuid())).Message);
             Assert.Null(service.GetTaskStatus(Guid.NewGuid()));
             Assert.False(service.HasFTPDatabasePackage(Guid.NewGuid()));
+        }
+
+        [Fact]
+        public void Database_component_install_downloads_the_script_and_reports_the_sqlcmd_failure()
+        {
+            var componentId = Guid.NewGuid();
+            Directory.CreateDirectory(Path.Combine(master.Folder, "files", componentId.ToString()));
+            File.WriteAllText(Path.Combine(master.Folder, "files", componentId.ToString(), "2.0.0.sql"), "SELECT 1");
+            var request = new SELDANOR.Platform.Entities.Deployment.Requests.InstallRequest
+            {
+                Id = Guid.NewGuid(), AgentId = Guid.NewGuid(), ConnectionData = AdminDatabase.Create(), SkipLogging = true,
+                AgentComponentInstallationId = Guid.NewGuid(), ComponentId = componentId, DatabaseToRunConnectionData = Unreachable,
+                VersionsToInstall = new List<ComponentVersion> { new ComponentVersion { Version = "2.0.0" } }, Settings = new Dictionary<string, string>()
+            };
+
+            new DeploySlaveService().InstallComponent(request);
+            var step = typeof(Engine).GetMethod("HandleNextInstallRequest", BindingFlags.NonPublic | BindingFlags.Instance);
+            while (!Engine.Instance.GetRequestResult(request.Id).IsFinished) step.Invoke(Engine.Instance, null);
+
+            string calls = File.ReadAllText(master.Calls);
+            Assert.Contains("DownloadComponentFile [\"" + componentId + "\",\"2.0.0\",\"2.0.0.sql\",true", calls);
+            Assert.Contains("SetComponentInstallationAsFinished [\"" + request.AgentComponentInstallationId + "\",\"2.0.0\",false]", calls);
+        }
+
+        [Fact]
+        public void RestoreDatabase_downloads_the_backup_and_answers_false_when_the_restore_fails()
+        {
+            File.WriteAllText(Path.Combine(master.Folder, "files", "Company.bak"), "backup");
+            string name = "Restore" + Guid.NewGuid().ToString("N");
+
+            Assert.False(new DeploySlaveService().RestoreDatabase(Unreachable.Clone(), name, "Company.bak"));
+            Assert.Equal("backup", File.ReadAllText(Path.Combine(Configuration.DownloadPath, name, name + ".bak")));
+            Assert.False(new DeploySlaveService().RestoreDatabase(Unreachable.Clone(), "../escape", "Company.bak"));
         }
     }
 }
