@@ -6,6 +6,8 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
 mkdir -p "$root/run/master/files"
 cd "$root/run"
+# mono-service makes the working folder the application base, where the agent looks for Scripts/.
+ln -sfn "$root/002_SELDANORDeployCalralia/bin/Debug/Scripts" Scripts
 [ -f Admin.sqlite ] || sqlite3 Admin.sqlite < "$root/004_SELDANORDeployCalraliaDL/Model/AdminEntities.sql"
 [ -f Admin.deploy.sqlite ] || sqlite3 Admin.deploy.sqlite < "$root/003_SELDANORDeployCalraliaDacPacDL/Model/DeployEntities.sql"
 nohup mono "$root/stubs/DeployMaster/bin/Debug/DeployMaster.exe" serve master/files master/calls.log > master/master.out 2>&1 &
