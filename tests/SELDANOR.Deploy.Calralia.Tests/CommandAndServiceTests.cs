@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,8 +17,15 @@ using Environment = System.Environment;
 
 namespace SELDANOR.Deploy.Calralia.Tests
 {
-    public class CommandAndServiceTests
+    public class CommandAndServiceTests : IClassFixture<MasterFixture>
     {
+        private readonly MasterFixture master;
+
+        public CommandAndServiceTests(MasterFixture master)
+        {
+            this.master = master;
+        }
+
         private static readonly Guid Agent = Guid.NewGuid(), Batch = Guid.NewGuid();
 
         private static Guid AddComponent(ConnectionData cd, ComponentTypes type, bool active = true, string url = null, bool ignore = false, Guid? id = null)
@@ -105,76 +111,30 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.True(step.DateSent.Year > 2000 && step.DateReceived >= step.DateSent);
         }
 
-        private static string Repository(params string[] parts)
-        {
-            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", Path.Combine(parts)));
-        }
-
-        /// <summary>
-        /// Runs the action in an application domain whose configuration is the agent's with the
-        /// master at a stand-in serving the folder on port 8898; returns the master's record.
-        /// </summary>
-        private static string WithMaster(string folder, ConnectionData cd, CrossAppDomainDelegate action, Guid component = default(Guid))
-        {
-            var start = new ProcessStartInfo("mono", Repository("stubs", "DeployMaster", "bin", "Debug", "DeployMaster.exe") + " serve . calls.log http://127.0.0.1:8898/DeployMasterService") { UseShellExecute = false, WorkingDirectory = folder };
-            Process master = Process.Start(start);
-            string config = Path.Combine(folder, "agent.config");
-            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("127.0.0.1:8100", "127.0.0.1:8898"));
-            AppDomain domain = AppDomain.CreateDomain("agent", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
-            try
-            {
-                Thread.Sleep(3000);
-                domain.SetData("agent", Agent);
-                domain.SetData("database", cd.Database);
-                domain.SetData("component", component);
-                domain.DoCallBack(action);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                master.Kill();
-            }
-            return File.ReadAllText(Path.Combine(folder, "calls.log"));
-        }
-
-        private static ConnectionData DomainDatabase()
-        {
-            return new ConnectionData("127.0.0.1", (string)AppDomain.CurrentDomain.GetData("database"), null, null);
-        }
-
-        private static void UpdateEdmx()
-        {
-            Engine.Instance.SendCommand(new SendCommandRequest { AgentId = (Guid)AppDomain.CurrentDomain.GetData("agent"), ConnectionData = DomainDatabase(), Command = "UpdateEdmxCommand", Data = "" });
-        }
-
         [Fact]
         public void UpdateEdmxCommand_replaces_the_installed_entities_dll_with_the_masters_and_keeps_a_backup()
         {
-            string folder = AgentTests.NewFolder();
             ConnectionData cd = AdminDatabase.Create();
             AddComponent(cd, ComponentTypes.Web, id: Constants.PMComponentId);
             using (var db = AdminDatabase.Context(cd))
             {
                 var profile = new Profile { Id = Guid.NewGuid(), Name = "Default", IsDefault = true };
-                db.ProfileSettings.Add(new ProfileSetting { Id = Guid.NewGuid(), Profile = profile, Name = "Deploy.IIS.RootSite", Value = "Root" });
+                db.ProfileSettings.Add(new ProfileSetting { Id = Guid.NewGuid(), Profile = profile, Name = "Deploy.IIS.RootSite", Value = "RootSite" });
                 db.SaveChanges();
             }
-            string[] names = { "IIS_STATE_FILE", "IIS_SITES_ROOT", "PATH" }, saved = names.Select(Environment.GetEnvironmentVariable).ToArray();
-            Environment.SetEnvironmentVariable("IIS_STATE_FILE", Path.Combine(folder, "iis.xml"));
-            Environment.SetEnvironmentVariable("IIS_SITES_ROOT", folder);
-            Environment.SetEnvironmentVariable("PATH", Repository("stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-            bool created;
-            string bin = Path.Combine(IISManager.AddSite("Root", out created, 8899), "pm", "bin");
+            string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+            string bin = Path.Combine(IISManager.GetSitePhysicalPath("RootSite"), "pm", "bin");
             Directory.CreateDirectory(bin);
             File.WriteAllText(Path.Combine(bin, "SELDANOR.PM.DAL.Entities.dll"), "old");
-            Directory.CreateDirectory(Path.Combine(folder, "updatededmx"));
-            File.WriteAllText(Path.Combine(folder, "updatededmx", "SELDANOR.PM.DAL.Entities.dll"), "new");
+            Directory.CreateDirectory(Path.Combine(master.Folder, "files", "updatededmx"));
+            File.WriteAllText(Path.Combine(master.Folder, "files", "updatededmx", "SELDANOR.PM.DAL.Entities.dll"), "new");
 
-            string calls;
-            try { calls = WithMaster(folder, cd, UpdateEdmx); }
-            finally { for (int i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]); }
+            try { Engine.Instance.SendCommand(new SendCommandRequest { AgentId = Agent, ConnectionData = cd, Command = "UpdateEdmxCommand", Data = "" }); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
 
-            Assert.Contains("DownloadFile [\"updatededmx/SELDANOR.PM.DAL.Entities.dll\"]", calls);
+            Assert.Contains("DownloadFile [\"updatededmx/SELDANOR.PM.DAL.Entities.dll\"]", File.ReadAllText(master.Calls));
             Assert.Equal("new", File.ReadAllText(Path.Combine(bin, "SELDANOR.PM.DAL.Entities.dll")));
             Assert.Equal("old", File.ReadAllText(Directory.GetFiles(bin, "SELDANOR.PM.DAL.Entities.dll.*.bak").Single()));
         }
@@ -193,28 +153,20 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.Throws<NotImplementedException>(() => check(ProfileSettingType.Service, "Spooler"));
         }
 
-        private static void StartService()
-        {
-            ConnectionData cd = DomainDatabase();
-            var request = new StartComponentRequest { Id = Guid.NewGuid(), AgentId = (Guid)AppDomain.CurrentDomain.GetData("agent"), ComponentId = (Guid)AppDomain.CurrentDomain.GetData("component"), AgentComponentInstallationId = Guid.Empty, ConnectionData = cd };
-            ComponentConfigurator.Instance.ResetInstance(cd);
-            Engine.Instance.AddRequest(request);
-            Engine.Instance.Start();
-            while (!Engine.Instance.GetRequestResult(request.Id).IsFinished) Thread.Sleep(200);
-            Engine.Instance.Stop();
-        }
-
         [Fact]
         public void StartComponent_of_a_windows_service_fails_at_the_service_manager_and_reports_it()
         {
-            string folder = AgentTests.NewFolder();
             ConnectionData cd = AdminDatabase.Create();
             Guid component = Guid.NewGuid();
             AddComponent(cd, ComponentTypes.WindowsService, id: component);
+            var request = new StartComponentRequest { Id = Guid.NewGuid(), AgentId = Agent, ComponentId = component, AgentComponentInstallationId = Guid.NewGuid(), ConnectionData = cd };
+            ComponentConfigurator.Instance.ResetInstance(cd);
 
-            string calls = WithMaster(folder, cd, StartService, component);
+            new DeploySlaveService().StartComponent(request);
+            var step = typeof(Engine).GetMethod("HandleNextInstallRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            while (!Engine.Instance.GetRequestResult(request.Id).IsFinished) step.Invoke(Engine.Instance, null);
 
-            Assert.Contains("SetComponentAsStarted [\"00000000-0000-0000-0000-000000000000\",false]", calls);
+            Assert.Contains("SetComponentAsStarted [\"" + request.AgentComponentInstallationId + "\",false]", File.ReadAllText(master.Calls));
         }
     }
 }
