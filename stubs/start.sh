@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
-# Starts the Deploy Master stand-in and then the agent as a service under mono-service, both
+# Builds, then starts the Deploy Master stand-in and the agent as a service under mono-service, both
 # working in run/ (made on first use, with empty admin databases from the shipped schemas).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all PATH="$root/stubs/bin:$PATH"
+dotnet build "$root/SELDANOR.Deploy.Calralia.slnx" -nologo -v q > /dev/null
 mkdir -p "$root/run/master/files"
 cd "$root/run"
 # mono-service makes the working folder the application base, where the agent looks for Scripts/.

@@ -166,5 +166,32 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.Equal("backup", File.ReadAllText(Path.Combine(Configuration.DownloadPath, name, name + ".bak")));
             Assert.False(new DeploySlaveService().RestoreDatabase(Unreachable.Clone(), "../escape", "Company.bak"));
         }
+
+        [Fact]
+        public void Downloader_takes_the_sql_script_with_its_hash_checked_or_the_cdml_under_the_old_deploy()
+        {
+            var component = new Component { Id = Guid.NewGuid(), Name = "Db", Type = ComponentTypes.Database };
+            string folder = Path.Combine(master.Folder, "files", component.Id.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "3.0.sql"), "new");
+            File.WriteAllText(Path.Combine(folder, "3.0.cdml"), "old");
+            var request = new SELDANOR.Platform.Entities.Deployment.Requests.InstallRequest { AgentComponentInstallationId = Guid.NewGuid(), SkipLogging = true };
+
+            string path = Downloader.Instance.DownloadComponent(request, component, new ComponentVersion { Version = "3.0" });
+            Assert.Equal("new", File.ReadAllText(path));
+            Assert.Throws<HandledException>(() => Downloader.Instance.DownloadComponent(request, component, new ComponentVersion { Version = "3.0", PackageHash = "00" }));
+
+            var oldDeploy = typeof(Configuration).GetProperty("UseOldDatabaseDeploy");
+            oldDeploy.SetValue(null, true);
+            try
+            {
+                Downloader.Instance.DownloadComponent(request, component, new ComponentVersion { Version = "3.0", PackageHash = "00" });
+            }
+            finally
+            {
+                oldDeploy.SetValue(null, false);
+            }
+            Assert.Equal("old", File.ReadAllText(Path.Combine(Configuration.DownloadPath, component.Id.ToString(), "3.0.cdml")));
+        }
     }
 }
