@@ -302,7 +302,6 @@ namespace Microsoft.Web.Administration
         [DataMember] private string managedRuntimeVersion = "v4.0";
         [DataMember] private ManagedPipelineMode managedPipelineMode = ManagedPipelineMode.Integrated;
         [DataMember] private bool enable32BitAppOnWin64;
-        [DataMember] private bool autoStart = true;
         [DataMember] private ApplicationPoolProcessModel processModel = new ApplicationPoolProcessModel();
         [DataMember] private ObjectState state = ObjectState.Started;
 
@@ -332,12 +331,6 @@ namespace Microsoft.Web.Administration
         {
             get { return enable32BitAppOnWin64; }
             set { enable32BitAppOnWin64 = value; }
-        }
-
-        public bool AutoStart
-        {
-            get { return autoStart; }
-            set { autoStart = value; }
         }
 
         public ApplicationPoolProcessModel ProcessModel
@@ -389,7 +382,6 @@ namespace Microsoft.Web.Administration
         [DataMember] private string userName = string.Empty;
         [DataMember] private string password = string.Empty;
         [DataMember] private TimeSpan idleTimeout = TimeSpan.FromMinutes(20);
-        [DataMember] private bool loadUserProfile;
 
         internal ApplicationPoolProcessModel()
         {
@@ -418,12 +410,6 @@ namespace Microsoft.Web.Administration
         {
             get { return idleTimeout; }
             set { idleTimeout = value; }
-        }
-
-        public bool LoadUserProfile
-        {
-            get { return loadUserProfile; }
-            set { loadUserProfile = value; }
         }
     }
 

@@ -21,8 +21,8 @@ namespace System.Management
 			{
 				case "win32_operatingsystem": return OperatingSystem();
 				case "win32_computersystem": return ComputerSystem();
-				case "win32_bios": return Dmi("bios_", "Caption", "bios_version", "Manufacturer", "bios_vendor", "SMBIOSBIOSVersion", "bios_version", "ReleaseDate", "bios_date");
-				case "win32_baseboard": return Dmi("board_", "Name", "board_name", "Product", "board_name", "Manufacturer", "board_vendor", "Version", "board_version");
+				case "win32_bios": return Dmi("Caption", "bios_version", "Manufacturer", "bios_vendor");
+				case "win32_baseboard": return Dmi("Name", "board_name", "Manufacturer", "board_vendor");
 				case "win32_processor": return Processors();
 				case "win32_physicalmemory": return PhysicalMemory();
 				case "win32_pagefileusage": return PageFiles();
@@ -126,7 +126,6 @@ namespace System.Management
 			Put(row, "Caption", OsRelease("PRETTY_NAME") ?? OsRelease("NAME"));
 			Put(row, "Manufacturer", OsRelease("VENDOR_NAME"));
 			Put(row, "Version", Read("/proc/sys/kernel/osrelease"));
-			Put(row, "CSName", Hostname());
 			return new List<Row> { row };
 		}
 
@@ -135,7 +134,6 @@ namespace System.Management
 			var row = new Row();
 			string host = Hostname();
 			Put(row, "Caption", host);
-			Put(row, "Name", host);
 			Put(row, "Manufacturer", Read("/sys/class/dmi/id/sys_vendor"));
 			Put(row, "Model", Read("/sys/class/dmi/id/product_name"));
 			string machine = Machine();
@@ -151,10 +149,10 @@ namespace System.Management
 		}
 
 		/// <summary>
-		/// One instance from /sys/class/dmi/id, present only if at least one file with the given
-		/// prefix is readable. Pairs are WMI property name, DMI file name.
+		/// One instance from /sys/class/dmi/id, present only if at least one of the files is
+		/// readable. Pairs are WMI property name, DMI file name.
 		/// </summary>
-		static List<Row> Dmi(string prefix, params string[] pairs)
+		static List<Row> Dmi(params string[] pairs)
 		{
 			var row = new Row();
 			for (int i = 0; i < pairs.Length; i += 2)
@@ -251,17 +249,12 @@ namespace System.Management
 			else bytes = (ulong)size << 20;
 			var row = new Row { { "Capacity", bytes } };
 			Put(row, "Name", text(0x10));
-			Put(row, "DeviceLocator", text(0x10));
-			Put(row, "BankLabel", text(0x11));
-			row["SMBIOSMemoryType"] = (uint)raw[0x12];
 			// WMI's MemoryType codes for the SMBIOS types that have one; others stay absent.
 			var types = new Dictionary<int, ushort> { { 0x03, 2 }, { 0x0F, 17 }, { 0x11, 19 }, { 0x12, 20 }, { 0x13, 21 }, { 0x14, 22 }, { 0x18, 24 }, { 0x19, 25 }, { 0x1A, 26 } };
 			ushort type;
 			if (types.TryGetValue(raw[0x12], out type)) row["MemoryType"] = type;
 			if (len >= 0x17 && word(0x15) != 0 && word(0x15) != 0xFFFF) row["Speed"] = (uint)word(0x15);
 			Put(row, "Manufacturer", text(0x17));
-			Put(row, "SerialNumber", text(0x18));
-			Put(row, "PartNumber", text(0x1A));
 			return row;
 		}
 
@@ -401,7 +394,6 @@ namespace System.Management
 					Put(row, "DNSHostName", Hostname());
 				}
 				if (gateways.Count > 0) row["DefaultIPGateway"] = gateways.Distinct().ToArray();
-				row["IPEnabled"] = addresses.Count > 0;
 				try
 				{
 					if (props != null && !string.IsNullOrEmpty(props.DnsSuffix)) row["DNSDomain"] = props.DnsSuffix;
@@ -435,9 +427,7 @@ namespace System.Management
 				if (!long.TryParse(Read(Path.Combine(dir, "temp")), out milli)) continue;
 				double tenthsKelvin = Math.Round(milli / 100.0 + 2731.5);
 				if (tenthsKelvin < 0) continue;
-				var row = new Row { { "CurrentTemperature", (uint)tenthsKelvin }, { "Active", true } };
-				Put(row, "InstanceName", Read(Path.Combine(dir, "type")));
-				result.Add(row);
+				result.Add(new Row { { "CurrentTemperature", (uint)tenthsKelvin } });
 			}
 			return result;
 		}

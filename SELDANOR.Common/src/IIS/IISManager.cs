@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using Microsoft.Web.Administration;
+using Shell = SELDANOR.Common.Shell;
 using SELDANOR.Logger;
 
 namespace SELDANOR.IIS
@@ -141,12 +141,10 @@ namespace SELDANOR.IIS
         /// <summary>
         /// Applies the component's "AppPool..." settings to the pool. Known keys:
         /// AppPoolIdentity (LocalSystem, LocalService, NetworkService, SpecificUser,
-        /// ApplicationPoolIdentity), AppPoolUser / AppPoolUserName, AppPoolPassword (a user makes
-        /// the identity SpecificUser), AppPoolEnable32Bit / AppPoolEnable32BitAppOnWin64,
-        /// AppPoolPipelineMode / AppPoolManagedPipelineMode (Integrated, Classic),
-        /// AppPoolRuntimeVersion / AppPoolManagedRuntimeVersion, AppPoolAutoStart,
-        /// AppPoolLoadUserProfile, AppPoolIdleTimeout (minutes). Other keys, blank values and
-        /// values that do not parse are logged and skipped.
+        /// ApplicationPoolIdentity), AppPoolUser, AppPoolPassword (a user makes the identity
+        /// SpecificUser), AppPoolEnable32Bit, AppPoolPipelineMode (Integrated, Classic),
+        /// AppPoolIdleTimeout (minutes). Other keys, blank values and values that do not parse are
+        /// logged and skipped.
         /// </summary>
         public static void SetSettings(string poolName, Dictionary<string, string> settings)
         {
@@ -185,7 +183,6 @@ namespace SELDANOR.IIS
                     pool.ProcessModel.IdentityType = identity;
                     return true;
                 case "AppPoolUser":
-                case "AppPoolUserName":
                     user = value;
                     pool.ProcessModel.UserName = value;
                     return true;
@@ -193,27 +190,13 @@ namespace SELDANOR.IIS
                     pool.ProcessModel.Password = value;
                     return true;
                 case "AppPoolEnable32Bit":
-                case "AppPoolEnable32BitAppOnWin64":
                     if (!bool.TryParse(value, out flag)) return false;
                     pool.Enable32BitAppOnWin64 = flag;
                     return true;
                 case "AppPoolPipelineMode":
-                case "AppPoolManagedPipelineMode":
                     ManagedPipelineMode mode;
                     if (!Enum.TryParse(value, true, out mode) || !Enum.IsDefined(typeof(ManagedPipelineMode), mode)) return false;
                     pool.ManagedPipelineMode = mode;
-                    return true;
-                case "AppPoolRuntimeVersion":
-                case "AppPoolManagedRuntimeVersion":
-                    pool.ManagedRuntimeVersion = value;
-                    return true;
-                case "AppPoolAutoStart":
-                    if (!bool.TryParse(value, out flag)) return false;
-                    pool.AutoStart = flag;
-                    return true;
-                case "AppPoolLoadUserProfile":
-                    if (!bool.TryParse(value, out flag)) return false;
-                    pool.ProcessModel.LoadUserProfile = flag;
                     return true;
                 case "AppPoolIdleTimeout":
                     if (!int.TryParse(value, out minutes) || minutes < 0) return false;
@@ -297,26 +280,11 @@ namespace SELDANOR.IIS
         private static void RunIisReset(string argument)
         {
             Log.Info("Running iisreset {0}.", argument);
-            var startInfo = new ProcessStartInfo("iisreset", argument)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            using (Process process = Process.Start(startInfo))
-            {
-                var errorReader = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                string error = errorReader.Result;
-                if (process.ExitCode != 0)
-                    throw new InvalidOperationException(string.Format("iisreset {0} failed with exit code {1}: {2}", argument, process.ExitCode, (output + error).Trim()));
-                Log.Info(output.Trim());
-            }
+            int exitCode = Shell.ExecuteShellCommand("iisreset", argument, output => Log.Info(output.Message), includeErrorOut: true);
+            if (exitCode != 0)
+                throw new InvalidOperationException(string.Format("iisreset {0} failed with exit code {1}.", argument, exitCode));
         }
 
-        /// <summary>"api/v1", "\api\v1" and "/api/v1/" all become "/api/v1"; null or blank is "/".</summary>
         private static string NormalizePath(string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return "/";

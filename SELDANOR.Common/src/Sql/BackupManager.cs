@@ -55,7 +55,7 @@ namespace SELDANOR.Data
         /// <summary>
         /// Restores the backup file as the database, its files moved to the instance's default
         /// data and log folders under names taken from the database. An existing database is
-        /// replaced when overwrite is set (its users are disconnected first); otherwise it is an
+        /// replaced when overwrite is set; otherwise it is an
         /// error.
         /// </summary>
         public void Restore(string databaseName, string backupFilePath, bool overwrite)
@@ -67,15 +67,8 @@ namespace SELDANOR.Data
 
             using (var connection = OpenMasterConnection())
             {
-                if (DatabaseExists(connection, databaseName))
-                {
-                    if (!overwrite)
-                        throw new HandledException("Database {0} already exists on {1}.", databaseName, connectionData.Instance);
-
-                    Log.Info("Disconnecting the users of database {0}...", databaseName);
-                    Execute(connection, "DECLARE @sql nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@database) + N' SET SINGLE_USER WITH ROLLBACK IMMEDIATE'; EXEC (@sql);",
-                        new SqlParameter("@database", databaseName));
-                }
+                if (!overwrite && DatabaseExists(connection, databaseName))
+                    throw new HandledException("Database {0} already exists on {1}.", databaseName, connectionData.Instance);
 
                 string dataFolder = GetDefaultFolder(connection, "InstanceDefaultDataPath");
                 string logFolder = GetDefaultFolder(connection, "InstanceDefaultLogPath");
@@ -126,19 +119,7 @@ namespace SELDANOR.Data
                     moves.Add("REPLACE");
 
                 Log.Info("Restoring {0} as database {1}...", backupFilePath, databaseName);
-                try
-                {
-                    Execute(connection, "RESTORE DATABASE @database FROM DISK = @path WITH " + string.Join(", ", moves), parameters.ToArray());
-                }
-                finally
-                {
-                    // A replaced database was left in single-user mode if the restore failed.
-                    if (overwrite && DatabaseExists(connection, databaseName))
-                    {
-                        Execute(connection, "IF DATABASEPROPERTYEX(@database, 'UserAccess') = 'SINGLE_USER' BEGIN DECLARE @sql nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@database) + N' SET MULTI_USER'; EXEC (@sql); END",
-                            new SqlParameter("@database", databaseName));
-                    }
-                }
+                Execute(connection, "RESTORE DATABASE @database FROM DISK = @path WITH " + string.Join(", ", moves), parameters.ToArray());
             }
         }
 

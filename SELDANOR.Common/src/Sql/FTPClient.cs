@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using SELDANOR.Logger;
 
 namespace SELDANOR.FTP
@@ -29,8 +27,8 @@ namespace SELDANOR.FTP
         public bool EnableSsl { get; set; }
 
         /// <summary>
-        /// With SSL, whether the server's certificate must be valid; when not, any certificate of
-        /// this host is accepted.
+        /// With SSL, whether the server's certificate must be valid. The agent always asks for it
+        /// (it sets this to EnableSsl), so the framework's own certificate check applies.
         /// </summary>
         public bool ValidateCertificate { get; set; } = true;
     }
@@ -43,10 +41,6 @@ namespace SELDANOR.FTP
     {
         private const int BufferSize = 64 * 1024;
 
-        private static readonly object CertificateGate = new object();
-        private static readonly HashSet<string> UnvalidatedHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static RemoteCertificateValidationCallback previousValidation;
-        private static bool validationInstalled;
 
         public FTPClient(string host, string username, string password)
         {
@@ -143,47 +137,12 @@ namespace SELDANOR.FTP
             request.UsePassive = true;
             request.KeepAlive = false;
             request.EnableSsl = ConnectionInfo.EnableSsl;
-            if (ConnectionInfo.EnableSsl && !ConnectionInfo.ValidateCertificate)
-                AcceptAnyCertificate(request.RequestUri.Host);
             return request;
         }
 
         private static IEnumerable<string> SplitPath(string path)
         {
             return (path ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        /// <summary>
-        /// FtpWebRequest has no certificate callback of its own: the process-wide one is wrapped,
-        /// once, so that it accepts any certificate for the hosts named here and leaves the
-        /// others to the callback that was there before (or to the default check).
-        /// </summary>
-        private static void AcceptAnyCertificate(string host)
-        {
-            lock (CertificateGate)
-            {
-                UnvalidatedHosts.Add(host);
-                if (validationInstalled)
-                    return;
-
-                previousValidation = ServicePointManager.ServerCertificateValidationCallback;
-                ServicePointManager.ServerCertificateValidationCallback = ValidateCertificate;
-                validationInstalled = true;
-            }
-        }
-
-        private static bool ValidateCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
-        {
-            var request = sender as WebRequest;
-            if (request != null)
-            {
-                lock (CertificateGate)
-                {
-                    if (UnvalidatedHosts.Contains(request.RequestUri.Host))
-                        return true;
-                }
-            }
-            return previousValidation != null ? previousValidation(sender, certificate, chain, errors) : errors == SslPolicyErrors.None;
         }
     }
 }

@@ -63,7 +63,6 @@ namespace SELDANOR.DacPac
                 {
                     Name = string.IsNullOrWhiteSpace(dacPackage.Name) ? Path.GetFileNameWithoutExtension(packageFilePath) : dacPackage.Name,
                     Version = dacPackage.Version ?? new Version(1, 0, 0, 0),
-                    Description = dacPackage.Description,
                     FilePath = Path.GetFullPath(packageFilePath)
                 };
             }
@@ -125,58 +124,25 @@ namespace SELDANOR.DacPac
         }
 
         /// <summary>
-        /// Sets the deployment option of that name (or of that name plus "s": ExcludeObjectType
-        /// gives ExcludeObjectTypes) from its text; object types add to the excluded ones.
+        /// Sets a deployment option by its name, as sqlpackage's /p: takes it; ExcludeObjectType
+        /// adds one object type (e.g. User) to ExcludeObjectTypes.
         /// </summary>
         private static void SetOption(DacDeployOptions options, string name, string value)
         {
-            PropertyInfo property = FindOption(name) ?? FindOption(name + "s");
+            if (name == "ExcludeObjectType")
+            {
+                ObjectType objectType;
+                if (!Enum.TryParse(value, true, out objectType) && !Enum.TryParse(value + "s", true, out objectType))
+                    throw new ArgumentException("There is no object type named " + value + ".", "properties");
+                options.ExcludeObjectTypes = (options.ExcludeObjectTypes ?? new ObjectType[0]).Union(new[] { objectType }).ToArray();
+                return;
+            }
+
+            PropertyInfo property = typeof(DacDeployOptions).GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (property == null || !property.CanWrite)
                 throw new ArgumentException("There is no deployment option named " + name + ".", "properties");
-
-            Type type = property.PropertyType;
-            object converted;
-            if (type == typeof(ObjectType[]))
-            {
-                var types = (((ObjectType[])property.GetValue(options, null)) ?? new ObjectType[0]).ToList();
-                foreach (string item in (value ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
-                {
-                    ObjectType objectType = ParseObjectType(item.Trim());
-                    if (!types.Contains(objectType))
-                        types.Add(objectType);
-                }
-                converted = types.ToArray();
-            }
-            else if (type.IsEnum)
-            {
-                converted = Enum.Parse(type, value, true);
-            }
-            else if (type == typeof(string))
-            {
-                converted = value;
-            }
-            else
-            {
-                Type target = Nullable.GetUnderlyingType(type) ?? type;
-                converted = string.IsNullOrEmpty(value) && target != type ? null : Convert.ChangeType(value, target, System.Globalization.CultureInfo.InvariantCulture);
-            }
-            property.SetValue(options, converted, null);
-        }
-
-        private static PropertyInfo FindOption(string name)
-        {
-            return typeof(DacDeployOptions).GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-        }
-
-        /// <summary>
-        /// An object type by name, singular or plural ("User" or "Users").
-        /// </summary>
-        private static ObjectType ParseObjectType(string name)
-        {
-            ObjectType objectType;
-            if (Enum.TryParse(name, true, out objectType) || Enum.TryParse(name + "s", true, out objectType))
-                return objectType;
-            throw new ArgumentException("There is no object type named " + name + ".", "properties");
+            property.SetValue(options, property.PropertyType.IsEnum ? Enum.Parse(property.PropertyType, value, true)
+                : Convert.ChangeType(value, property.PropertyType, System.Globalization.CultureInfo.InvariantCulture), null);
         }
     }
 }
@@ -198,8 +164,6 @@ namespace SELDANOR.Deploy
         public string Name { get; set; }
 
         public Version Version { get; set; }
-
-        public string Description { get; set; }
 
         /// <summary>
         /// The full path of the dacpac file.

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.IO;
 using System.ServiceModel;
 using SELDANOR.Common;
+using SELDANOR.Web;
 
 namespace SELDANOR.Deploy.Raj.Consumer
 {
@@ -52,41 +53,23 @@ namespace SELDANOR.Deploy.Raj.Consumer
             return Open<IDeployMasterFileContract>(address, service => service.DownloadFile(filePath));
         }
 
+        /// <summary>
+        /// Makes the call over a streamed basicHttpBinding and closes the channel as the agent's
+        /// own master client does; the returned stream is the caller's.
+        /// </summary>
         private static Stream Open<TContract>(string address, Func<TContract, Stream> call)
         {
-            var uri = new Uri(address);
-            var binding = new BasicHttpBinding(uri.Scheme == Uri.UriSchemeHttps ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None)
+            var binding = new BasicHttpBinding
             {
                 TransferMode = TransferMode.Streamed,
                 MaxReceivedMessageSize = long.MaxValue,
-                MaxBufferSize = int.MaxValue,
-                OpenTimeout = TimeSpan.FromMinutes(1),
                 SendTimeout = TimeSpan.FromHours(1),
-                ReceiveTimeout = TimeSpan.FromHours(1),
-                CloseTimeout = TimeSpan.FromMinutes(1)
+                ReceiveTimeout = TimeSpan.FromHours(1)
             };
-            binding.ReaderQuotas.MaxArrayLength = int.MaxValue;
-            binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
-            binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-
-            var factory = new ChannelFactory<TContract>(binding, new EndpointAddress(uri));
-            TContract channel = default(TContract);
-            try
-            {
-                channel = factory.CreateChannel();
-                ((ICommunicationObject)channel).Open();
-                Stream stream = call(channel);
-                if (stream == null)
-                    throw new HandledException("{0} sent no content.", address);
-                return new ChannelStream(stream, (ICommunicationObject)channel, factory);
-            }
-            catch
-            {
-                if (channel != null)
-                    ((ICommunicationObject)channel).Abort();
-                factory.Abort();
-                throw;
-            }
+            var channel = (IClientChannel)new ChannelFactory<TContract>(binding, address).CreateChannel();
+            Stream stream = null;
+            UsingServiceClient.Do(channel, client => stream = call((TContract)client));
+            return stream;
         }
 
         /// <summary>
@@ -107,92 +90,6 @@ namespace SELDANOR.Deploy.Raj.Consumer
         {
             [OperationContract]
             Stream DownloadFile(string filename);
-        }
-
-        /// <summary>
-        /// A received stream that closes its channel and factory with it.
-        /// </summary>
-        private sealed class ChannelStream : Stream
-        {
-            private readonly Stream inner;
-            private readonly ICommunicationObject channel;
-            private readonly ICommunicationObject factory;
-            private bool disposed;
-
-            public ChannelStream(Stream inner, ICommunicationObject channel, ICommunicationObject factory)
-            {
-                this.inner = inner;
-                this.channel = channel;
-                this.factory = factory;
-            }
-
-            public override bool CanRead { get { return inner.CanRead; } }
-            public override bool CanSeek { get { return inner.CanSeek; } }
-            public override bool CanWrite { get { return false; } }
-            public override long Length { get { return inner.Length; } }
-
-            public override long Position
-            {
-                get { return inner.Position; }
-                set { inner.Position = value; }
-            }
-
-            public override int Read(byte[] buffer, int offset, int count)
-            {
-                return inner.Read(buffer, offset, count);
-            }
-
-            public override long Seek(long offset, SeekOrigin origin)
-            {
-                return inner.Seek(offset, origin);
-            }
-
-            public override void Flush()
-            {
-            }
-
-            public override void SetLength(long value)
-            {
-                throw new NotSupportedException();
-            }
-
-            public override void Write(byte[] buffer, int offset, int count)
-            {
-                throw new NotSupportedException();
-            }
-
-            protected override void Dispose(bool disposing)
-            {
-                if (disposing && !disposed)
-                {
-                    disposed = true;
-                    try
-                    {
-                        inner.Dispose();
-                    }
-                    finally
-                    {
-                        Close(channel);
-                        Close(factory);
-                    }
-                }
-                base.Dispose(disposing);
-            }
-
-            private static void Close(ICommunicationObject communicationObject)
-            {
-                try
-                {
-                    if (communicationObject.State == CommunicationState.Faulted)
-                        communicationObject.Abort();
-                    else
-                        communicationObject.Close();
-                }
-                catch (Exception)
-                {
-                    communicationObject.Abort();
-                }
-            }
         }
     }
 }
