@@ -14,7 +14,8 @@ namespace SELDANOR.Platform.Entities.Tasks
     }
 
     /// <summary>
-    /// A long-running job of the database service, with its parameters and its log.
+    /// A long-running job of the database service, with its parameters and its log (kept from
+    /// the start, so that the job and a status poll never each make one).
     /// </summary>
     public class Task
     {
@@ -22,7 +23,7 @@ namespace SELDANOR.Platform.Entities.Tasks
 
         public Guid Id { get; set; }
         public TaskStatus Status { get; set; }
-        public LogEntriesKeeper LogEntries { get; set; }
+        public LogEntriesKeeper LogEntries { get; set; } = new LogEntriesKeeper();
 
         public void SetParameter(string name, string value)
         {
