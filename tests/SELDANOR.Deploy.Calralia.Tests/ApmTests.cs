@@ -46,6 +46,11 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.Equal(name, metrics.GetNetwork().Name);
             var second = metrics.GetNetwork();
             Assert.InRange(second.KilobytesReceived, 0, received() - before + 1);
+
+            // More than 2 GB since the previous call.
+            var previous = typeof(HardwareMetricsRetriever).GetField("BytesReceived", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            previous.SetValue(metrics, (long)previous.GetValue(metrics) - 3L * 1024 * 1024 * 1024);
+            Assert.InRange(metrics.GetNetwork().KilobytesReceived, 3 * 1024 * 1024, 3 * 1024 * 1024 + received() - before + 1);
         }
 
         [Fact]

@@ -102,11 +102,13 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				if(instancenames == null) return null;
 				foreach(string instance in instancenames)
 				{
-					var freeMemCounter = new PerformanceCounter("LogicalDisk", "Free Megabytes", instance);
-					var freeSpaceCounter = new PerformanceCounter("LogicalDisk", "% Free Space", instance);
-					// Free Megabytes / 1024 reports free space in GB, e.g. 20480 gives 20.
-					LogicalDiskMetrics logicaldisk = new LogicalDiskMetrics(instance, freeMemCounter.NextValue() / 1024, freeSpaceCounter.NextValue());
-					logicaldiks.Add(logicaldisk);
+					using (var freeMemCounter = new PerformanceCounter("LogicalDisk", "Free Megabytes", instance))
+					using (var freeSpaceCounter = new PerformanceCounter("LogicalDisk", "% Free Space", instance))
+					{
+						// Free Megabytes / 1024 reports free space in GB, e.g. 20480 gives 20.
+						LogicalDiskMetrics logicaldisk = new LogicalDiskMetrics(instance, freeMemCounter.NextValue() / 1024, freeSpaceCounter.NextValue());
+						logicaldiks.Add(logicaldisk);
+					}
 				}			
 				return logicaldiks;
 			}
@@ -136,9 +138,9 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				if(ipstats == null) return null;
 				// Kilobytes since the previous call; on the first call the baseline is 0, so this
 				// is the full total.
-				var bytesReceived = (int)(ipstats.BytesReceived - BytesReceived) / 1024;
+				var bytesReceived = (int)((ipstats.BytesReceived - BytesReceived) / 1024);
 				BytesReceived = (long)ipstats.BytesReceived;
-				var bytesSent = (int)(ipstats.BytesSent - BytesSent) / 1024;
+				var bytesSent = (int)((ipstats.BytesSent - BytesSent) / 1024);
 				BytesSent = (long)ipstats.BytesSent;
 				return new NetworkMetrics(activeInterface.Name, bytesReceived, bytesSent);
 			}
@@ -203,7 +205,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 	        try
 	        {
 		        // SMART attribute 194 is the drive temperature; the raw value sits five bytes past
-		        // the attribute id.
+		        // the attribute id. The attributes are 12-byte entries from offset 2.
 		        byte smart_Attribute_194 = 0xC2;	    
 		        ManagementObjectSearcher query = new ManagementObjectSearcher(@"root\WMI","SELECT * FROM MSStorageDriver_ATAPISmartData"); 
 		        ManagementObjectCollection queryCollection = query.Get();
@@ -211,9 +213,11 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 		        foreach (ManagementObject m in queryCollection)
 		        {
 			        byte[] VendorSpecific = (byte[])m.GetPropertyValue("VendorSpecific");
-			        int index = Array.IndexOf(VendorSpecific, smart_Attribute_194);                
-			        // If the id is not found, index is -1 and index + 5 reads a different byte.
-			        hardDisks.Add(VendorSpecific[index + 5].ToString());                            
+			        int index = -1;
+			        for (int i = 2; index < 0 && i + 5 < VendorSpecific.Length; i += 12)
+				        if (VendorSpecific[i] == smart_Attribute_194) index = i;
+			        // A drive without the attribute has no temperature to report.
+			        hardDisks.Add(index < 0 ? "Not supported" : VendorSpecific[index + 5].ToString());                            
 		        }
 	        }
 	        catch
