@@ -95,28 +95,28 @@ namespace SELDANOR.Deploy.Calralia
         /// <param name="relativePath">The relative path of the extracted entry</param>
         private void ExtractConfiguration(string archiveFilePath, string destinationPath, string relativePath)
         {
-            ZipArchive archive = ZipFile.OpenRead(archiveFilePath);
-            foreach (ZipArchiveEntry entry in archive.Entries)
+            using (ZipArchive archive = ZipFile.OpenRead(archiveFilePath))
             {
-                // The folder for every entry is created, even for entries that are not extracted,
-                // so the archive's whole folder tree appears.
-                string entryDirectory = Path.GetDirectoryName(entry.FullName);
-                string destinationDirectory = GetPathWithin(destinationPath, Path.Combine(destinationPath, entryDirectory));
-                if (!Directory.Exists(destinationDirectory))
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    Directory.CreateDirectory(destinationDirectory);
-                }
+                    // The folder for every entry is created, even for entries that are not extracted,
+                    // so the archive's whole folder tree appears.
+                    string entryDirectory = Path.GetDirectoryName(entry.FullName);
+                    string destinationDirectory = GetPathWithin(destinationPath, Path.Combine(destinationPath, entryDirectory));
+                    if (!Directory.Exists(destinationDirectory))
+                    {
+                        Directory.CreateDirectory(destinationDirectory);
+                    }
 
-                string filePath = GetPathWithin(destinationPath, Path.Combine(destinationDirectory, entry.Name));
-                // Only the entry whose full name equals relativePath, ignoring case, is written.
-                // Zero-length entries, such as folder entries and empty files, are never written.
-                if (entry.Length > 0 && string.Compare(entry.FullName, relativePath, true) == 0)
-                {
-                    entry.ExtractToFile(filePath, true);
+                    string filePath = GetPathWithin(destinationPath, Path.Combine(destinationDirectory, entry.Name));
+                    // Only the entry whose full name equals relativePath, ignoring case, is written.
+                    // Zero-length entries, such as folder entries and empty files, are never written.
+                    if (entry.Length > 0 && string.Compare(entry.FullName, relativePath, true) == 0)
+                    {
+                        entry.ExtractToFile(filePath, true);
+                    }
                 }
             }
-
-            archive.Dispose();
         }
 
         /// <summary>

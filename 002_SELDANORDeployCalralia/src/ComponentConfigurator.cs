@@ -194,9 +194,12 @@ namespace SELDANOR.Deploy.Calralia
                 XmlNode rewriteNode = locationSystemWebXmlNode.SelectSingleNode("rewrite/rules");
                 if (rewriteNode == null)
                 {
+                    // A rewrite element without rules (e.g. only outbound rules) gets the rules
+                    // element; a second rewrite element would be rejected by the web server.
+                    XmlNode existingRewriteNode = locationSystemWebXmlNode.SelectSingleNode("rewrite");
                     rewriteNode = doc.CreateDocumentFragment();
-                    rewriteNode.InnerXml = "<rewrite><rules></rules></rewrite>";
-                    locationSystemWebXmlNode.AppendChild(rewriteNode);
+                    rewriteNode.InnerXml = existingRewriteNode == null ? "<rewrite><rules></rules></rewrite>" : "<rules></rules>";
+                    (existingRewriteNode ?? locationSystemWebXmlNode).AppendChild(rewriteNode);
                 }
 
                 // Selected again because the fragment appended above is emptied when its children
@@ -207,8 +210,9 @@ namespace SELDANOR.Deploy.Calralia
                 importedRulesDoc.InnerXml = importedRulesXml;
 
                 // The imported setting must have the rewrite/rules/rule structure. Other shapes
-                // add nothing.
-                XmlNodeList importedRulesNodeList = importedRulesDoc.SelectNodes(@"rewrite/rules/rule");
+                // add nothing. The rules are listed up front, because appending one moves it out
+                // of the fragment that a lazily evaluated node list walks.
+                List<XmlNode> importedRulesNodeList = importedRulesDoc.SelectNodes(@"rewrite/rules/rule").Cast<XmlNode>().ToList();
                 if (rulesNode.ChildNodes != null && rulesNode.ChildNodes.Count > 0)
                 {
                     foreach (XmlNode importedNode in importedRulesNodeList)

@@ -22,8 +22,8 @@ namespace SELDANOR.Deploy.Calralia
 {
     public class DatabaseEngine
     {
-        private static DatabaseEngine instance;
-        public static DatabaseEngine Instance => instance ?? (instance = new DatabaseEngine());
+        private static readonly DatabaseEngine instance = new DatabaseEngine();
+        public static DatabaseEngine Instance => instance;
 
         private ConcurrentDictionary<Guid, Task> tasks = new ConcurrentDictionary<Guid, Task>();
 
@@ -103,10 +103,10 @@ namespace SELDANOR.Deploy.Calralia
                         progress =>
                         {
                             var currentPrecentage = (int)Math.Floor(progress);
-                            if (currentPrecentage == lastLoggedProcess)
+                            if (currentPrecentage >= lastLoggedProcess)
                             {
                                 AddLog(taskId, $"Calralia: Upload progress: {currentPrecentage}%");
-                                lastLoggedProcess += 10;
+                                lastLoggedProcess = currentPrecentage / 10 * 10 + 10;
                             }
                         }
                     );
@@ -153,13 +153,14 @@ namespace SELDANOR.Deploy.Calralia
                     {
                         AddLog(taskId, "Calralia: Downloading package for " + connectionData.Database + "...");
 
-                        var fileStream = new StreamServiceConsumer(ConfigurationManager.AppSettings["DeployMasterAddress:IP"], processorUrl).GetPackageStream(packageGenerationTaskId);
-                        var tempPath = Path.Combine(Configuration.DatabasePath, connectionData.Database, Guid.NewGuid().ToString());
-                        Directory.CreateDirectory(tempPath);
-                        filePath = Path.Combine(tempPath, Guid.NewGuid().ToString());
+                        using (var fileStream = new StreamServiceConsumer(ConfigurationManager.AppSettings["DeployMasterAddress:IP"], processorUrl).GetPackageStream(packageGenerationTaskId))
+                        {
+                            var tempPath = Path.Combine(Configuration.DatabasePath, connectionData.Database, Guid.NewGuid().ToString());
+                            Directory.CreateDirectory(tempPath);
+                            filePath = Path.Combine(tempPath, Guid.NewGuid().ToString());
 
-                        FileDownloader.DownloadFile(filePath, fileStream, 61440);
-                        fileStream.Dispose();
+                            FileDownloader.DownloadFile(filePath, fileStream, 61440);
+                        }
 
                         tasks[taskId].SetParameter("PackageFilePath", filePath);
                     }
@@ -211,13 +212,14 @@ namespace SELDANOR.Deploy.Calralia
                         {
                             AddLog(taskId, "Calralia: Getting package for " + connectionData.Database + "...");
 
-                            var fileStream = new StreamServiceConsumer(ConfigurationManager.AppSettings["DeployMasterAddress:IP"], null).GetFileStream(filePath);
-                            var tempPath = Path.Combine(Configuration.DatabasePath, connectionData.Database, Guid.NewGuid().ToString());
-                            Directory.CreateDirectory(tempPath);
-                            downloadedFilePath = Path.Combine(tempPath, Guid.NewGuid().ToString());
+                            using (var fileStream = new StreamServiceConsumer(ConfigurationManager.AppSettings["DeployMasterAddress:IP"], null).GetFileStream(filePath))
+                            {
+                                var tempPath = Path.Combine(Configuration.DatabasePath, connectionData.Database, Guid.NewGuid().ToString());
+                                Directory.CreateDirectory(tempPath);
+                                downloadedFilePath = Path.Combine(tempPath, Guid.NewGuid().ToString());
 
-                            FileDownloader.DownloadFile(downloadedFilePath, fileStream, 61440);
-                            fileStream.Dispose();
+                                FileDownloader.DownloadFile(downloadedFilePath, fileStream, 61440);
+                            }
 
                             //delete external ftp file
                             try
@@ -323,7 +325,7 @@ namespace SELDANOR.Deploy.Calralia
 
         public Stream DownloadDatabasePackage(Guid taskId)
         {
-            return CanUseDatabasePackage(taskId) ? new FileStream(tasks[taskId].GetParameter("PackageFilePath"), FileMode.Open) : null;
+            return CanUseDatabasePackage(taskId) ? new FileStream(tasks[taskId].GetParameter("PackageFilePath"), FileMode.Open, FileAccess.Read) : null;
         }
 
         public bool CanUseDatabasePackage(Guid taskId)

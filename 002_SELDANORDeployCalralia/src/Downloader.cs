@@ -83,7 +83,8 @@ namespace SELDANOR.Deploy.Calralia
             string filePath = null;
             if (component.Type == ComponentTypes.Database)
             {
-                filePath = Path.Combine(directory, version.Version + ".sql");
+                // Under the old deploy the package path is the folder that holds the .cdml.
+                filePath = Configuration.UseOldDatabaseDeploy ? directory : Path.Combine(directory, version.Version + ".sql");
             }
             else
             {

@@ -62,7 +62,10 @@ namespace SELDANOR.Deploy.Calralia
             {
                 while (isRunning)
                 {
-                    HandleNextInstallRequest();
+                    lock (requestHandling)
+                    {
+                        HandleNextInstallRequest();
+                    }
                     // Joining the current thread with a timeout never completes early, so this is
                     // a plain 10 second pause between polls. After Stop, the loop still finishes
                     // the current request and this pause before it exits.
@@ -82,6 +85,9 @@ namespace SELDANOR.Deploy.Calralia
 
         private Queue<AgentRequest> requests = new Queue<AgentRequest>();
         private Dictionary<Guid, AgentRequestResult> allRequests = new Dictionary<Guid, AgentRequestResult>();
+        // Held while a request is handled, so that a command from another thread does not switch
+        // the shared configurator under it.
+        private readonly object requestHandling = new object();
         public ConnectionData ConnectionData { get; private set; }
         private string connectionString;
         private bool isRunning = false;
@@ -155,12 +161,15 @@ namespace SELDANOR.Deploy.Calralia
 
         public AgentRequestResult GetRequestResult(Guid requestId)
         {
-            if (!allRequests.ContainsKey(requestId))
+            lock (allRequests)
             {
-                return null;
-            }
+                if (!allRequests.ContainsKey(requestId))
+                {
+                    return null;
+                }
 
-            return allRequests[requestId];
+                return allRequests[requestId];
+            }
         }
 
         string GetFileFromRaj(string relativePath, string fileName)
@@ -191,6 +200,7 @@ namespace SELDANOR.Deploy.Calralia
             if (File.Exists(outputPath))
                 File.Delete(outputPath);
 
+            using (dllStream)
             using (var stream = new FileStream(outputPath, FileMode.CreateNew))
             {
                 dllStream.CopyTo(stream);
@@ -208,7 +218,6 @@ namespace SELDANOR.Deploy.Calralia
             {
                 Log.Info("Updating EDMX");
 
-                ConnectionData = request.ConnectionData; //Update to the correct database.
                 string filePath = GetFileFromRaj("updatededmx", "SELDANOR.PM.DAL.Entities.dll");
                 string rootSitePath = GetRootSitePhysicalPath(request.ConnectionData);
 
@@ -238,9 +247,9 @@ namespace SELDANOR.Deploy.Calralia
                 var destPath = Path.Combine(Path.Combine(Path.GetFullPath(Path.Combine(rootSitePath, selectedComponent.DeployRelativePath).Replace("/", "\\")), "bin"), "SELDANOR.PM.DAL.Entities.dll");
                 Log.Info("Destination: " + destPath);
                 var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["APP:PowershellScriptsFolder"], "backupedmx.ps1");
-                // The script receives the installed DLL path and the downloaded DLL path, each
+                // The script path, the installed DLL path and the downloaded DLL path are each
                 // quoted so spaces survive.
-                var cmd = script + " \"" + destPath + "\" \"" + filePath + "\"";
+                var cmd = "\"" + script + "\" \"" + destPath + "\" \"" + filePath + "\"";
                 Shell.ExecuteShellCommand("powershell",
                             @"-noprofile -executionpolicy bypass -file " + cmd,
                             (output) => { Log.Info(output.Message); },
@@ -382,7 +391,8 @@ namespace SELDANOR.Deploy.Calralia
                 {
                     // The indexer cannot miss here. AddRequest stores the result entry under the
                     // same lock that guards the queue, so every dequeued Id already has an entry.
-                    allRequests[request.Id].Exception = ex;
+                    lock (allRequests)
+                        allRequests[request.Id].Exception = ex;
                     if (request is InstallRequest)
                     {
                         var r = request as InstallRequest;
@@ -407,7 +417,8 @@ namespace SELDANOR.Deploy.Calralia
                 // Runs on success and on failure, so callers polling GetRequestResult always see
                 // IsFinished. The context is cleared again so nothing leaks into the next request.
                 if (request != null)
-                    allRequests[request.Id].IsFinished = true;
+                    lock (allRequests)
+                        allRequests[request.Id].IsFinished = true;
                 ConnectionData = null;
                 InstallLogger.Instance.Request = null;
                 connectionString = null;
@@ -564,10 +575,11 @@ namespace SELDANOR.Deploy.Calralia
             }
             catch (Exception ex)
             {
-                // Uninstall errors are swallowed here, so the request result records no exception
-                // and simply finishes.
+                // Uninstall errors are logged and passed on, so the request result records the
+                // exception.
                 Log.Error(ex);
                 Log.Warn("Uninstall failed.");
+                throw;
             }
         }
 
@@ -861,10 +873,14 @@ namespace SELDANOR.Deploy.Calralia
         public string GetRootSitePhysicalPath(ConnectionData connectionData = null)
         {
             string conn = DatabasesManager.GetAdminConnectionString(connectionData);
+            string rootSiteName;
             // This reloads the configurator against the given database, which changes the settings
-            // seen by later callers such as StartComponent.
-            ComponentConfigurator.Instance.ResetInstance(connectionData);
-            string rootSiteName = ComponentConfigurator.Instance.GetSetting("Deploy.IIS.RootSite", conn);
+            // seen by later callers such as StartComponent; never while a request is handled.
+            lock (requestHandling)
+            {
+                ComponentConfigurator.Instance.ResetInstance(connectionData);
+                rootSiteName = ComponentConfigurator.Instance.GetSetting("Deploy.IIS.RootSite", conn);
+            }
             string sitePhysicalPath = null;
             if (!string.IsNullOrWhiteSpace(rootSiteName))
             {

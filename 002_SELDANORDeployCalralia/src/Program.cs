@@ -24,7 +24,7 @@ namespace SELDANOR.Deploy.Calralia
     {
         private static void Main(string[] args)
         {
-            bool runUpdateVerificator = args.Length <= 2 || args[1] != "0";
+            bool runUpdateVerificator = args.Length < 2 || args[1] != "0";
 
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
 

@@ -131,8 +131,14 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Directory.CreateDirectory(Path.Combine(master.Folder, "files", "updatededmx"));
             File.WriteAllText(Path.Combine(master.Folder, "files", "updatededmx", "SELDANOR.PM.DAL.Entities.dll"), "new");
 
+            // The script is run from a folder whose path has a space.
+            string scripts = Path.Combine(AgentTests.NewFolder(), "edmx scripts");
+            Directory.CreateDirectory(scripts);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Scripts", "backupedmx.ps1"), Path.Combine(scripts, "backupedmx.ps1"));
+            string scriptsSetting = MasterFixture.SetAppSetting("APP:PowershellScriptsFolder", scripts);
+
             try { Engine.Instance.SendCommand(new SendCommandRequest { AgentId = Agent, ConnectionData = cd, Command = "UpdateEdmxCommand", Data = "" }); }
-            finally { Environment.SetEnvironmentVariable("PATH", path); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); MasterFixture.SetAppSetting("APP:PowershellScriptsFolder", scriptsSetting); }
 
             Assert.Contains("DownloadFile [\"updatededmx/SELDANOR.PM.DAL.Entities.dll\"]", File.ReadAllText(master.Calls));
             Assert.Equal("new", File.ReadAllText(Path.Combine(bin, "SELDANOR.PM.DAL.Entities.dll")));

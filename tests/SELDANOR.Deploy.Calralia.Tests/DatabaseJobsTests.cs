@@ -87,6 +87,34 @@ namespace SELDANOR.Deploy.Calralia.Tests
         }
 
         [Fact]
+        public void Command_6_reports_each_listed_database_and_skips_a_server_without_databases()
+        {
+            string folder = AgentTests.NewFolder(), script = Path.Combine(folder, "a.sql");
+            File.WriteAllText(script, "select 1");
+            Directory.CreateDirectory(Path.Combine(folder, "content"));
+            File.WriteAllText(Path.Combine(folder, "content", "SQLInstances.xml"),
+                "<SQLInstances><I server=\"np:empty\"><Databases><!-- none --></Databases></I><I server=\"np:nohost\" user=\"sa\" password=\"x\"><Databases><D>CompanyA</D></Databases></I></SQLInstances>");
+            string current = Directory.GetCurrentDirectory(), scripts = MasterFixture.SetAppSetting("SQL:ScriptFiles", script);
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                new DeployEngine().DeploySQLScriptToMultiple();
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+                MasterFixture.SetAppSetting("SQL:ScriptFiles", scripts);
+            }
+
+            using (var document = SpreadsheetDocument.Open(Directory.GetFiles(Path.Combine(folder, "Reports")).Single(), false))
+            {
+                var rows = document.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>().Skip(1)
+                    .Select(r => string.Join("|", r.Elements<Cell>().Take(3).Select(c => c.CellValue.Text.Trim())));
+                Assert.Equal(new[] { "np:nohost|CompanyA|Failed" }, rows);
+            }
+        }
+
+        [Fact]
         public void Report_has_a_header_and_one_row_per_database_with_its_error()
         {
             var instance = new Instance { Name = "s1" };
@@ -157,6 +185,42 @@ namespace SELDANOR.Deploy.Calralia.Tests
         }
 
         [Fact]
+        public void Database_update_only_warns_without_a_script_and_the_old_deploy_reads_the_script_in_the_package_folder()
+        {
+            ConnectionData admin = AdminDatabase.Create();
+            var request = new SELDANOR.Platform.Entities.Deployment.Requests.InstallRequest
+            {
+                ConnectionData = admin, SkipLogging = true, AgentComponentInstallationId = Guid.NewGuid(), Version = new ComponentVersion { Version = "2.1" }
+            };
+            string folder = AgentTests.NewFolder();
+            var component = new Component { Id = Guid.NewGuid(), Name = "Db", VersionToInstall = "2.1", PackagePath = Path.Combine(folder, "2.1.sql"), DatabaseToRunConnectionData = Unreachable };
+
+            // No script: a warning, and the update is recorded as a success without SqlCmd.
+            new SELDANOR.Deploy.Calralia.ComponentInstallers.DatabaseComponentInstaller(request, admin).InstallComponent(Guid.NewGuid(), component);
+            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + admin.Database + ".deploy.sqlite"))
+            using (var command = new System.Data.SQLite.SQLiteCommand("SELECT Version || '|' || IsSuccess || '|' || UsedDacPac FROM DatabaseUpdates", connection))
+            {
+                connection.Open();
+                Assert.Equal("2.1|1|0", command.ExecuteScalar());
+            }
+
+            File.WriteAllText(Path.Combine(folder, "2.1.DDL.sql"), "SELECT 1");
+            component.PackagePath = folder;
+            var oldDeploy = typeof(Configuration).GetProperty("UseOldDatabaseDeploy");
+            oldDeploy.SetValue(null, true);
+            try
+            {
+                // sqlcmd is not here: the script is read, then the run fails.
+                var result = new SELDANOR.Deploy.Calralia.ComponentInstallers.SqlCmdDatabaseUpdater(request).UpdateDatabase(component, Unreachable);
+                Assert.Equal("SQLCMD did not return 0.", result.Exception.Message);
+            }
+            finally
+            {
+                oldDeploy.SetValue(null, false);
+            }
+        }
+
+        [Fact]
         public void RestoreDatabase_downloads_the_backup_and_answers_false_when_the_restore_fails()
         {
             File.WriteAllText(Path.Combine(master.Folder, "files", "Company.bak"), "backup");
@@ -185,7 +249,8 @@ namespace SELDANOR.Deploy.Calralia.Tests
             oldDeploy.SetValue(null, true);
             try
             {
-                Downloader.Instance.DownloadComponent(request, component, new ComponentVersion { Version = "3.0", PackageHash = "00" });
+                // The old deploy's package path is the component's folder.
+                Assert.Equal(Path.Combine(Configuration.DownloadPath, component.Id.ToString()), Downloader.Instance.DownloadComponent(request, component, new ComponentVersion { Version = "3.0", PackageHash = "00" }));
             }
             finally
             {

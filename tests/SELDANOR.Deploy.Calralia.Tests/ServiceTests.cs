@@ -29,6 +29,22 @@ namespace SELDANOR.Deploy.Calralia.Tests
         }
 
         [Fact]
+        public void A_second_argument_0_runs_no_service()
+        {
+            var start = new ProcessStartInfo("mono", Repository("002_SELDANORDeployCalralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe") + " \" \" 0")
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AgentTests.NewFolder()
+            };
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                Assert.Contains("Started with arguments: [\" \",\"0\"]", output);
+                Assert.DoesNotContain("mono-service", output);
+            }
+        }
+
+        [Fact]
         public void Service_start_opens_the_hosts_registers_with_the_master_and_stop_closes_them()
         {
             // Both run as their users run them, each a process of its own: the master stand-in, then

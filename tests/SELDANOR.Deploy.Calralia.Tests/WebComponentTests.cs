@@ -33,11 +33,7 @@ namespace SELDANOR.Deploy.Calralia.Tests
             host = new ServiceHost(new DeployMaster.DeployMasterService(Path.Combine(Folder, "files"), Calls));
             host.AddServiceEndpoint(typeof(DeployMaster.IDeployMasterService), new BasicHttpBinding { TransferMode = TransferMode.Streamed, MaxReceivedMessageSize = int.MaxValue }, "http://127.0.0.1:8590/DeployMasterService");
             host.Open();
-            // The agent reads the master's address on every call. Mono rebuilds AppSettings from the
-            // loaded configuration on each read, so the address is changed there.
-            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var loaded = (System.Configuration.Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
-            loaded.AppSettings.Settings["DeployMasterAddress:IP"].Value = "127.0.0.1:8590";
+            SetAppSetting("DeployMasterAddress:IP", "127.0.0.1:8590");
             Environment.SetEnvironmentVariable("IIS_STATE_FILE", Path.Combine(Folder, "iis-state.xml"));
             Environment.SetEnvironmentVariable("IIS_SITES_ROOT", Path.Combine(Folder, "inetpub"));
             IISManager.AddSite("RootSite", out bool _, 80);
@@ -45,6 +41,19 @@ namespace SELDANOR.Deploy.Calralia.Tests
         }
 
         public void Dispose() => host.Close();
+
+        /// <summary>
+        /// The agent reads its settings on every call. Mono rebuilds AppSettings from the loaded
+        /// configuration on each read, so a setting is changed there. Returns the old value.
+        /// </summary>
+        internal static string SetAppSetting(string key, string value)
+        {
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var loaded = (System.Configuration.Configuration)system.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            string old = loaded.AppSettings.Settings[key].Value;
+            loaded.AppSettings.Settings[key].Value = value;
+            return old;
+        }
     }
 
     public class WebComponentTests : IClassFixture<MasterFixture>
@@ -154,8 +163,15 @@ namespace SELDANOR.Deploy.Calralia.Tests
             Assert.Contains(calls, l => l.Contains("SetComponentInstallationAsFinished") && l.EndsWith("false]"));
 
             Sql("DELETE FROM ProfileSettings WHERE Name = 'Deploy.IIS.RootSite'");
-            calls = Run(Install());
+            // With the web server stopped for the install, it is started again after the failure
+            // (here iisreset is missing, so both are reported as not done).
+            var stopIIS = typeof(Configuration).GetProperty("StopIIS");
+            stopIIS.SetValue(null, true);
+            try { calls = Run(Install()); }
+            finally { stopIIS.SetValue(null, false); }
             Assert.Contains(calls, l => l.Contains("RootSite' was not found"));
+            Assert.Contains(calls, l => l.Contains("Could not stop IIS process."));
+            Assert.Contains(calls, l => l.Contains("Could not start IIS process."));
             Assert.Contains(calls, l => l.Contains("SetComponentInstallationAsFinished") && l.EndsWith("false]"));
             Assert.False(Directory.Exists(SitePath));
         }

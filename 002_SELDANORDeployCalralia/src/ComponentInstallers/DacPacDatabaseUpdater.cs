@@ -106,9 +106,9 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
             var parameters = new List<SqlParameter> { new SqlParameter("@name", (object)InstallRequest.ConnectionData.Database ?? DBNull.Value) };
             string exists = sqlConnector.RunQueryFirstValue(string.Format("SELECT name FROM master.dbo.sysdatabases where name = @name"), parameters) as string;
 
-            // The comparison is case-sensitive in C#, so a name that differs only in case counts
-            // as not existing.
-            return exists == InstallRequest.ConnectionData.Database;
+            // Compared ignoring case, as the server does, so a name that differs only in case
+            // counts as existing.
+            return string.Equals(exists, InstallRequest.ConnectionData.Database, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

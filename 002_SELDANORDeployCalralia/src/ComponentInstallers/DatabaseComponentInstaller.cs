@@ -201,6 +201,7 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
                 {
                     InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, 
                         string.Format("No DDL was run for database. {0}.", connectionData.Database),InstallLogTypes.Warn,connectionData.Database);
+                    result = new UpdateDatabaseResult();
                 }
 
                 if (result.IsSuccess && Configuration.UseOldDatabaseDeploy)

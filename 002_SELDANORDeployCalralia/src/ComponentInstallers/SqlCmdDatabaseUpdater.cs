@@ -47,6 +47,7 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
                         throw new HandledException("Script file path is null!");
                     InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, String.Format("Executing script {0}...", Path.GetFileName(scriptPath)), InstallLogTypes.Message, connectionData.Database);
                 }
+                string scriptFilePath = scriptPath;
                 var noCountOnScriptPath = string.Empty;
                 if (setNoCountOn)
                 {
@@ -80,22 +81,21 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
                 else
                 {
                     //RAD-2843 Check if script content is empty
-                    if (String.IsNullOrWhiteSpace(File.ReadAllText(component.PackagePath)))
+                    if (String.IsNullOrWhiteSpace(File.ReadAllText(scriptFilePath)))
                         throw new HandledException("Script content is null or empty!");
 
                     // The Running status is recorded before the transaction opens, so it is
                     // written even if the script later rolls back.
                     DeployMasterServiceCommunicator.AddDatabaseUpdateLog(connectionData.Database, component.VersionToInstall, null, (int)DatabaseUpdateStatusCodes.Running);
 
+                    // Raised before the scope is created, whose timeout is capped by the maximum.
+                    if (TransactionManager.MaximumTimeout.TotalMinutes < Constants.TransactionTimeoutMinutes)
+                    {
+                        Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
+                    }
+
                     using (TransactionScope transactionScope = TransactionHelper.CreateTransactionScope(IsolationLevel.ReadCommitted))
                     {
-                        // Only the Minutes component of the timeout is compared, so a maximum of,
-                        // e.g., 1 hour 5 minutes reads as 5.
-                        if (TransactionManager.MaximumTimeout.Minutes < Constants.TransactionTimeoutMinutes)
-                        {
-                            Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
-                        }
-
                         try
                         {
                             //run the SQL script

@@ -58,106 +58,111 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
                 }
             }
 
-            // The setting key read here is Deploy.IIS.RootSite, which is not the name shown in the
-            // error message.
-            string rootSiteName = ComponentConfigurator.Instance.Settings.ContainsKey("Deploy.IIS.RootSite") ? ComponentConfigurator.Instance.Settings["Deploy.IIS.RootSite"] : null;
-            if (String.IsNullOrWhiteSpace(rootSiteName))
-                throw new HandledException("Setting 'Deploy.IISManager.RootSite' was not found in database.");
-
-            InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, String.Format("Installing {0}...", component.DeployName), InstallLogTypes.Message);
-
-            string destinationPath = string.Empty;
-
-            component.Settings = new ComponentsManager(ConnectionData).GetInstallationComponentSettings(installationComponentId);
-            var webComponent = new WebApplicationComponent(component);
-            webComponent.ApplicationPool = this.GetApplicationPoolInfo(component.Id, component.Settings);
-            if (webComponent.ApplicationPool == null)
-                throw new HandledException("Unable to identify application pool.");
-
-            bool directoryCreated;
-            // Site is created on port 80 if missing. directoryCreated reports whether its folder
-            // had to be made.
-            destinationPath = IISManager.AddSite(rootSiteName, out directoryCreated, 80);
-            if (directoryCreated)
+            try
             {
-                // Blocks the current thread for 15 seconds after a new site is created.
-                Thread.CurrentThread.Join(new TimeSpan(0, 0, 15));//give a chance for IIS to initialize the site
-            }
+                // The setting key read here is Deploy.IIS.RootSite, which is not the name shown in the
+                // error message.
+                string rootSiteName = ComponentConfigurator.Instance.Settings.ContainsKey("Deploy.IIS.RootSite") ? ComponentConfigurator.Instance.Settings["Deploy.IIS.RootSite"] : null;
+                if (String.IsNullOrWhiteSpace(rootSiteName))
+                    throw new HandledException("Setting 'Deploy.IISManager.RootSite' was not found in database.");
 
-            //create application pool if it doesn't already exist
-            var poolCreated = false;
-            IISManager.AddApplicationPool(webComponent.ApplicationPool.Name, webComponent.ApplicationPool.RuntimeVersion, out poolCreated);
-            if (poolCreated)
-            {
-                Thread.CurrentThread.Join(15 * 1000);//give a chance for IIS to initialize the app pool
-            }
+                InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, String.Format("Installing {0}...", component.DeployName), InstallLogTypes.Message);
 
-            if (IISManager.GetApplicationPoolState(webComponent.ApplicationPool.Name) != ObjectState.Stopped)
-            {//stop its processes
-                // Any worker process still running after 30 seconds is killed, so files are not
-                // locked during the copy.
-                IISManager.StopApplicationPool(webComponent.ApplicationPool.Name, pool => {
+                string destinationPath = string.Empty;
 
-                    foreach (WorkerProcess process in pool.WorkerProcesses)
+                component.Settings = new ComponentsManager(ConnectionData).GetInstallationComponentSettings(installationComponentId);
+                var webComponent = new WebApplicationComponent(component);
+                webComponent.ApplicationPool = this.GetApplicationPoolInfo(component.Id, component.Settings);
+                if (webComponent.ApplicationPool == null)
+                    throw new HandledException("Unable to identify application pool.");
+
+                bool directoryCreated;
+                // Site is created on port 80 if missing. directoryCreated reports whether its folder
+                // had to be made.
+                destinationPath = IISManager.AddSite(rootSiteName, out directoryCreated, 80);
+                if (directoryCreated)
+                {
+                    // Blocks the current thread for 15 seconds after a new site is created.
+                    Thread.CurrentThread.Join(new TimeSpan(0, 0, 15));//give a chance for IIS to initialize the site
+                }
+
+                //create application pool if it doesn't already exist
+                var poolCreated = false;
+                IISManager.AddApplicationPool(webComponent.ApplicationPool.Name, webComponent.ApplicationPool.RuntimeVersion, out poolCreated);
+                if (poolCreated)
+                {
+                    Thread.CurrentThread.Join(15 * 1000);//give a chance for IIS to initialize the app pool
+                }
+
+                if (IISManager.GetApplicationPoolState(webComponent.ApplicationPool.Name) != ObjectState.Stopped)
+                {//stop its processes
+                    // Any worker process still running after 30 seconds is killed, so files are not
+                    // locked during the copy.
+                    IISManager.StopApplicationPool(webComponent.ApplicationPool.Name, pool => {
+
+                        foreach (WorkerProcess process in pool.WorkerProcesses)
+                        {
+                            WindowsServicesHelper.WaitForProcessToEndOrKill(process.ProcessId, applicationPoolStopTimeSpan);
+                        }
+
+                    });
+                }
+
+                // Only settings whose keys start with "AppPool" are passed on to the pool
+                // configuration.
+                Dictionary<string, string> settings = component.Settings.Where(x => x.Key.StartsWith("AppPool")).Select(x => new KeyValuePair<string, string>(x.Key, x.Value)).ToDictionary(x => x.Key, x => x.Value);
+                IISManager.SetSettings(webComponent.ApplicationPool.Name, settings);
+
+                // DeployRelativePath may contain "/" and ".."; GetFullPath resolves it into an
+                // absolute Windows path under, or relative to, the site folder.
+                if (!string.IsNullOrWhiteSpace(webComponent.DeployRelativePath)) destinationPath = Path.GetFullPath(Path.Combine(destinationPath, webComponent.DeployRelativePath).Replace("/", "\\"));
+
+                Log.Info("Installing " + webComponent.Name + " to path: " + destinationPath);
+
+                //delete the content of the folder
+                CleanFolder(destinationPath, component);
+
+                //move files
+                Directory.CreateDirectory(destinationPath);
+                CopyComponentFiles(component.PackagePath, destinationPath);
+
+                // Here ".." is stripped to form the virtual path, while the physical path above was
+                // resolved with it. A null relative path maps to the site root "/".
+                IISManager.ConvertToApplication(rootSiteName, webComponent.DeployRelativePath != null ? webComponent.DeployRelativePath.Replace("..", string.Empty) : "/", destinationPath, webComponent.ApplicationPool.Name);
+
+                // Waits up to the same 30-second span, polling every second, for the pool to report
+                // Started, then throws.
+                IISManager.StartApplicationPool(webComponent.ApplicationPool.Name, pool => {
+                    Stopwatch stopwatch = new Stopwatch();
+                    stopwatch.Start();
+
+                    while (pool.State != ObjectState.Started)
                     {
-                        WindowsServicesHelper.WaitForProcessToEndOrKill(process.ProcessId, applicationPoolStopTimeSpan);
+                        if (stopwatch.Elapsed > applicationPoolStopTimeSpan)
+                        {
+                            throw new HandledException("Unable to start application pool {0} in time.", webComponent.ApplicationPool.Name);
+                        }
+                        Thread.Sleep(1000);
                     }
-
+                    stopwatch.Stop();
                 });
             }
-
-            // Only settings whose keys start with "AppPool" are passed on to the pool
-            // configuration.
-            Dictionary<string, string> settings = component.Settings.Where(x => x.Key.StartsWith("AppPool")).Select(x => new KeyValuePair<string, string>(x.Key, x.Value)).ToDictionary(x => x.Key, x => x.Value);
-            IISManager.SetSettings(webComponent.ApplicationPool.Name, settings);
-
-            // DeployRelativePath may contain "/" and ".."; GetFullPath resolves it into an
-            // absolute Windows path under, or relative to, the site folder.
-            if (!string.IsNullOrWhiteSpace(webComponent.DeployRelativePath)) destinationPath = Path.GetFullPath(Path.Combine(destinationPath, webComponent.DeployRelativePath).Replace("/", "\\"));
-
-            Log.Info("Installing " + webComponent.Name + " to path: " + destinationPath);
-
-            //delete the content of the folder
-            CleanFolder(destinationPath, component);
-
-            //move files
-            Directory.CreateDirectory(destinationPath);
-            CopyComponentFiles(component.PackagePath, destinationPath);
-
-            // Here ".." is stripped to form the virtual path, while the physical path above was
-            // resolved with it. A null relative path maps to the site root "/".
-            IISManager.ConvertToApplication(rootSiteName, webComponent.DeployRelativePath != null ? webComponent.DeployRelativePath.Replace("..", string.Empty) : "/", destinationPath, webComponent.ApplicationPool.Name);
-
-            // Waits up to the same 30-second span, polling every second, for the pool to report
-            // Started, then throws.
-            IISManager.StartApplicationPool(webComponent.ApplicationPool.Name, pool => {
-                Stopwatch stopwatch = new Stopwatch();
-                stopwatch.Start();
-
-                while (pool.State != ObjectState.Started)
-                {
-                    if (stopwatch.Elapsed > applicationPoolStopTimeSpan)
+            finally
+            {
+                // The web server is restarted whether the install got through or not, so a failure
+                // above does not leave IIS stopped.
+                if (Configuration.StopIIS)
+                {//start web server
+                    try
                     {
-                        throw new HandledException("Unable to start application pool {0} in time.", webComponent.ApplicationPool.Name);
+                        IISManager.StartIIS();
+                        InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, "IIS process successfully started.", InstallLogTypes.Success);
                     }
-                    Thread.Sleep(1000);
-                }
-                stopwatch.Stop();
-            });
-
-            // The web server is restarted only after the pool start succeeded. A timeout exception
-            // above leaves IIS stopped.
-            if (Configuration.StopIIS)
-            {//start web server
-                try
-                {
-                    IISManager.StartIIS();
-                    InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, "IIS process successfully started.", InstallLogTypes.Success);
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex.GetAllMessages());
-                    InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, "Could not start IIS process.", InstallLogTypes.Error);
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.GetAllMessages());
+                        InstallLogger.Instance.AddComponentInstallationLog(InstallRequest.AgentComponentInstallationId, "Could not start IIS process.", InstallLogTypes.Error);
+                    }
                 }
             }
 

@@ -11,7 +11,7 @@ namespace SELDANOR.Deploy.Calralia.Services
     /// </summary>
     public class DatabaseService : IDatabaseService
     {
-        public Guid GenerateDatabasePackage(ConnectionData connectionData, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.MSBuild)
+        public Guid GenerateDatabasePackage(ConnectionData connectionData, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData)
         {
             var package = DatabaseEngine.Instance.GenerateDatabasePackage(connectionData, strategy);
             return package;
@@ -20,7 +20,7 @@ namespace SELDANOR.Deploy.Calralia.Services
         /// <summary>
         /// Returns the id of the task that was started; poll GetTaskStatus with it.
         /// </summary>
-        public Guid InstallDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string processorUrl, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.MSBuild, bool overwrite = false)
+        public Guid InstallDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string processorUrl, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData, bool overwrite = false)
         {
             var taskId = DatabaseEngine.Instance.InstallDatabasePackage(packageGenerationTaskId, connectionData, processorUrl, strategy, overwrite);
             return taskId;
@@ -47,7 +47,7 @@ namespace SELDANOR.Deploy.Calralia.Services
             return taskId;
         }
 
-        public Guid InstallFTPDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string filePath, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.MSBuild, bool overwrite = false)
+        public Guid InstallFTPDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string filePath, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData, bool overwrite = false)
         {
             var taskId = DatabaseEngine.Instance.InstallFTPDatabasePackage(packageGenerationTaskId, connectionData, filePath, strategy, overwrite);
             return taskId;

@@ -135,6 +135,7 @@ namespace SELDANOR.Deploy.Calralia.Services
                 {
                     File.Delete(file);
                 }
+                using (stream)
                 using (FileStream fs = new FileStream(file, FileMode.CreateNew))
                 {
                     stream.CopyTo(fs);

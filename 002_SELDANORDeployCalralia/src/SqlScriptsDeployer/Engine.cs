@@ -103,6 +103,10 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
             {
                 // An instance listed with no database entries is skipped, since its Databases list
                 // stays null.
+                if (instance.Databases == null)
+                {
+                    continue;
+                }
                 foreach (SELDANOR.Platform.Entities.SQL.Database database in instance.Databases)
                 {
                     ScriptDeployResult result = new ScriptDeployResult(instance, database);
@@ -110,9 +114,13 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
                     // the report can show them.
                     try
                     {
-                        // A non-zero return value does not throw here, so such a database is still
-                        // reported as Success.
+                        // A non-zero return value (the scripts were rolled back) is reported as
+                        // Failed.
                         int retValue = DeploySQLScriptToDatabase(new ConnectionData(instance.Name, database.Name, instance.User, instance.Password), filePaths);
+                        if (retValue != 0)
+                        {
+                            throw new HandledException("SQLCMD did not return 0.");
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -172,16 +180,15 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
             string scriptsToRun = string.Format("\"{0}\",", setNoCountScriptPath) + filePaths;
 
             int retValue = 0;
+            // Raised before the scope is created, whose timeout is capped by the maximum.
+            if (TransactionManager.MaximumTimeout.TotalMinutes < Constants.TransactionTimeoutMinutes)
+            {
+                //Configuring transaction options
+                Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
+            }
+
             using (TransactionScope scope = TransactionHelper.CreateTransactionScope())
             {
-                // Only the Minutes component of MaximumTimeout is compared, so a 1 hour 5 minute
-                // limit counts as 5.
-                if (TransactionManager.MaximumTimeout.Minutes < Constants.TransactionTimeoutMinutes)
-                {
-                    //Configuring transaction options
-                    Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
-                }
-
                 try
                 {
                     retValue = new SqlCmd().RunScript(scriptsToRun, connectionData, (log) =>
@@ -205,9 +212,10 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
                 }
                 catch (Exception ex)
                 {
-                    // Exceptions are logged and swallowed; the scope is then disposed without
-                    // Complete, which rolls back, and the last return value is passed back.
+                    // Exceptions are logged and passed on to the caller; the scope is then
+                    // disposed without Complete, which rolls back.
                     Log.Error(ex);
+                    throw;
                 }
             }
 
@@ -244,14 +252,14 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
                     ConnectionData connection = new ConnectionData(dbInfo.Instance, dbInfo.Database, dbInfo.Username, dbInfo.Password);
                     // This outer scope wraps the per-database one, so both must complete for the
                     // work to commit.
+                    if (TransactionManager.MaximumTimeout.TotalMinutes < Constants.TransactionTimeoutMinutes)
+                    {
+                        //Configuring transaction options
+                        Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
+                    }
+
                     using (TransactionScope scope = TransactionHelper.CreateTransactionScope())
                     {
-                        if (TransactionManager.MaximumTimeout.Minutes < Constants.TransactionTimeoutMinutes)
-                        {
-                            //Configuring transaction options
-                            Configuration.SetTransactionTimeout(new TimeSpan(0, Constants.TransactionTimeoutMinutes, 0));
-                        }
-
                         int retValue = DeploySQLScriptToDatabase(connection, scriptFiles);
                         if (retValue == 0)
                         {

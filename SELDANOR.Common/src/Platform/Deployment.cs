@@ -77,7 +77,8 @@ namespace SELDANOR.Platform.Entities.Deployment
 
     public class UpdateDatabaseResult
     {
-        public bool IsSuccess { get; set; }
+        /// <summary>The updaters set Exception on failure only.</summary>
+        public bool IsSuccess { get { return Exception == null; } }
         public bool CreatedNewDatabase { get; set; }
         public Exception Exception { get; set; }
     }
