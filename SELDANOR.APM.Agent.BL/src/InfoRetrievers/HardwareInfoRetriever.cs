@@ -35,7 +35,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 					operatingsystem = new OperatingSystem(mo["Caption"] as string, mo["Manufacturer"] as string, mo["Version"] as string);
 					// A constructor never yields null, so this always returns on the first
 					// instance.
-					if ((object)operatingsystem != null) return operatingsystem;	
+					if (operatingsystem != null) return operatingsystem;	
 				}
 				return operatingsystem;
 			}
@@ -154,7 +154,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				{
 					// Capacity is bytes, reported here in MB: 8589934592 / 1024 / 1024 = 8192. A
 					// missing MemoryType is passed on as 0.
-					RAM memory = new RAM(mo["Name"] as string, mo["Manufacturer"] as string, (mo["Capacity"] as ulong? ?? 0) / 1024 / 1024, (mo["Speed"] as uint?) ?? 0, new RAM().GetMemoryType((int) (mo["MemoryType"] as ushort? ?? 0)));
+					RAM memory = new RAM(mo["Name"] as string, mo["Manufacturer"] as string, (mo["Capacity"] as ulong? ?? 0) / 1024 / 1024, (mo["Speed"] as uint?) ?? 0, new RAM().GetMemoryType(mo["MemoryType"] as ushort? ?? 0));
 					rams.Add(memory);
 				}
 				return rams;
@@ -203,8 +203,8 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				{
 					// Size is bytes, reported in whole GB with integer division: 500107862016
 					// bytes gives 465.
-					HardDisk hardisk = new HardDisk(mo["Name"] as string, mo["Manufacturer"] as string, mo["MediaType"] as string, mo["Model"] as string, (mo["Size"] as ulong? ?? 0) / 1024 / 1024 / 1024, (mo["Partitions"] as uint?) ?? 0, mo["FirmwareRevision"] as string, mo["InterfaceType"] as string);
-					harddisks.Add(hardisk);
+					HardDisk harddisk = new HardDisk(mo["Name"] as string, mo["Manufacturer"] as string, mo["MediaType"] as string, mo["Model"] as string, (mo["Size"] as ulong? ?? 0) / 1024 / 1024 / 1024, (mo["Partitions"] as uint?) ?? 0, mo["FirmwareRevision"] as string, mo["InterfaceType"] as string);
+					harddisks.Add(harddisk);
 				}
 				return harddisks;
 			}

@@ -57,7 +57,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				ManagementObjectCollection queryCollection = query.Get();
 				if (queryCollection == null || queryCollection.Count == 0) return null;
 				foreach (ManagementObject memStickInfo in queryCollection)
-					memSize += (float)(memStickInfo["Capacity"] as ulong? ?? 0);
+					memSize += memStickInfo["Capacity"] as ulong? ?? 0;
 				// Total capacity in MB, to match the Available MBytes unit.
 				memSize /= (1024 * 1024);
 				// Used percent: with 16384 MB total and 4096 available, (16384 - 4096) / 16384 *
@@ -96,7 +96,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 		{
 			try
 			{
-				List<LogicalDiskMetrics> logicaldiks = new List<LogicalDiskMetrics>();
+				List<LogicalDiskMetrics> logicaldisks = new List<LogicalDiskMetrics>();
 				PerformanceCounterCategory diskcounter = new PerformanceCounterCategory("LogicalDisk");
 				string[] instancenames = diskcounter.GetInstanceNames();
 				if(instancenames == null) return null;
@@ -107,10 +107,10 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 					{
 						// Free Megabytes / 1024 reports free space in GB, e.g. 20480 gives 20.
 						LogicalDiskMetrics logicaldisk = new LogicalDiskMetrics(instance, freeMemCounter.NextValue() / 1024, freeSpaceCounter.NextValue());
-						logicaldiks.Add(logicaldisk);
+						logicaldisks.Add(logicaldisk);
 					}
 				}			
-				return logicaldiks;
+				return logicaldisks;
 			}
 			catch(Exception ex)
 			{
@@ -139,9 +139,9 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				// Kilobytes since the previous call; on the first call the baseline is 0, so this
 				// is the full total.
 				var bytesReceived = (int)((ipstats.BytesReceived - BytesReceived) / 1024);
-				BytesReceived = (long)ipstats.BytesReceived;
+				BytesReceived = ipstats.BytesReceived;
 				var bytesSent = (int)((ipstats.BytesSent - BytesSent) / 1024);
-				BytesSent = (long)ipstats.BytesSent;
+				BytesSent = ipstats.BytesSent;
 				return new NetworkMetrics(activeInterface.Name, bytesReceived, bytesSent);
 			}
 			catch(Exception ex)
@@ -187,7 +187,7 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 				        currentValue = Convert.ToDouble(m["CurrentTemperature"].ToString());
 				        // The value is in tenths of a kelvin: 3032 gives (3032 - 2732) / 10 = 30
 				        // degrees Celsius. Only the last zone read is kept.
-				        currentValue = (currentValue - 2732) / (double)10.0;
+				        currentValue = (currentValue - 2732) / 10.0;
 			        }
 		        }
 		        result = currentValue.ToString();
@@ -212,12 +212,12 @@ namespace SELDANOR.APM.Agent.BL.InfoRetrievers
 		        if (queryCollection == null || queryCollection.Count == 0) return null;
 		        foreach (ManagementObject m in queryCollection)
 		        {
-			        byte[] VendorSpecific = (byte[])m.GetPropertyValue("VendorSpecific");
+			        byte[] vendorSpecific = (byte[])m.GetPropertyValue("VendorSpecific");
 			        int index = -1;
-			        for (int i = 2; index < 0 && i + 5 < VendorSpecific.Length; i += 12)
-				        if (VendorSpecific[i] == smart_Attribute_194) index = i;
+			        for (int i = 2; index < 0 && i + 5 < vendorSpecific.Length; i += 12)
+				        if (vendorSpecific[i] == smart_Attribute_194) index = i;
 			        // A drive without the attribute has no temperature to report.
-			        hardDisks.Add(index < 0 ? "Not supported" : VendorSpecific[index + 5].ToString());                            
+			        hardDisks.Add(index < 0 ? "Not supported" : vendorSpecific[index + 5].ToString());                            
 		        }
 	        }
 	        catch

@@ -25,30 +25,24 @@ namespace SELDANOR.APM.Agent.BL.Managers
 
         public void ActivityIntervalEvents_OnStartEvent(object sender, ActivityIntervalEventsArgs args)
         {
-            {
-                (sender as ActivityTrackerManager).TrackActivities(args.ActivityIntervalTime);
-            }
-
+            (sender as ActivityTrackerManager).TrackActivities(args.ActivityIntervalTime);
         }
         public ActivityInterval ActivityIntervalEvents_OnSendEvent(object sender, ActivityIntervalEventsArgs args)
         {
+            var activityTrackerManager = sender as ActivityTrackerManager;
+
+            // Takes the earliest unsent interval in list order; returns null when the list is
+            // empty or everything is sent.
+            var activityInterval = activityTrackerManager.ActivityIntervalList.FirstOrDefault(el => !el.IsSent);
+
+            if (activityInterval != null)
             {
-                var activityTrackerManager = sender as ActivityTrackerManager;
-
-                // Takes the earliest unsent interval in list order; returns null when the list is
-                // empty or everything is sent.
-                var activityInterval = activityTrackerManager.ActivityIntervalList.FirstOrDefault(el => !el.IsSent);
-
-                if (activityInterval != null)
-                {
-                    // Repeats the same search, which finds the same first unsent item as above, so
-                    // only the interval being returned is marked sent.
-                    activityTrackerManager.ActivityIntervalList.FirstOrDefault(el => !el.IsSent).IsSent = true;
-                }
-
-                return activityInterval;
+                // Repeats the same search, which finds the same first unsent item as above, so
+                // only the interval being returned is marked sent.
+                activityTrackerManager.ActivityIntervalList.FirstOrDefault(el => !el.IsSent).IsSent = true;
             }
 
+            return activityInterval;
         }
 
 
@@ -64,7 +58,7 @@ namespace SELDANOR.APM.Agent.BL.Managers
             // The Send handler never reads its args, so passing a null-valued cast
             // (EventArgs.Empty is not ActivityIntervalEventsArgs) costs nothing; a future handler
             // that reads args would get null.
-            return OnSendEvent(activityTrackerManager, (object)EventArgs.Empty as ActivityIntervalEventsArgs);
+            return OnSendEvent(activityTrackerManager, EventArgs.Empty as ActivityIntervalEventsArgs);
         }
 
     }
