@@ -9,7 +9,7 @@ mkdir -p "$root/run/master/files"
 cd "$root/run"
 # mono-service makes the working folder the application base, where the agent looks for Scripts/.
 ln -sfn "$root/002_SELDANORDeployCalralia/bin/Debug/Scripts" Scripts
-[ -f Admin.sqlite ] || sqlite3 Admin.sqlite < "$root/004_SELDANORDeployCalraliaDL/Model/AdminEntities.sql"
+[ -f Admin.sqlite ] || sqlite3 Admin.sqlite < "$root/SELDANOR.Deploy.Calralia.DL/Model/AdminEntities.sql"
 [ -f Admin.deploy.sqlite ] || sqlite3 Admin.deploy.sqlite < "$root/SELDANOR.Deploy.Calralia.DacPac.DL/Model/DeployEntities.sql"
 nohup mono "$root/stubs/DeployMaster/bin/Debug/DeployMaster.exe" serve master/files master/calls.log > master/master.out 2>&1 &
 echo $! > master/master.pid
