@@ -8,11 +8,11 @@ dotnet build "$root/SELDANOR.Deploy.Calralia.slnx" -nologo -v q > /dev/null
 mkdir -p "$root/run/master/files"
 cd "$root/run"
 # mono-service makes the working folder the application base, where the agent looks for Scripts/.
-ln -sfn "$root/002_SELDANORDeployCalralia/bin/Debug/Scripts" Scripts
+ln -sfn "$root/SELDANOR.Deploy.Calralia/bin/Debug/Scripts" Scripts
 [ -f Admin.sqlite ] || sqlite3 Admin.sqlite < "$root/SELDANOR.Deploy.Calralia.DL/Model/AdminEntities.sql"
 [ -f Admin.deploy.sqlite ] || sqlite3 Admin.deploy.sqlite < "$root/SELDANOR.Deploy.Calralia.DacPac.DL/Model/DeployEntities.sql"
 nohup mono "$root/stubs/DeployMaster/bin/Debug/DeployMaster.exe" serve master/files master/calls.log > master/master.out 2>&1 &
 echo $! > master/master.pid
 sleep 3
-mono-service -d:"$root/run" -l:"$root/run/agent.lock" "$root/002_SELDANORDeployCalralia/bin/Debug/SELDANOR.Deploy.Calralia.exe"
+mono-service -d:"$root/run" -l:"$root/run/agent.lock" "$root/SELDANOR.Deploy.Calralia/bin/Debug/SELDANOR.Deploy.Calralia.exe"
 echo "master pid $(cat master/master.pid), agent lock run/agent.lock; log run/logs/agent.log"

@@ -31,7 +31,7 @@ namespace SELDANOR.Deploy.Calralia.Tests
         [Fact]
         public void A_second_argument_0_runs_no_service()
         {
-            var start = new ProcessStartInfo("mono", Repository("002_SELDANORDeployCalralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe") + " \" \" 0")
+            var start = new ProcessStartInfo("mono", Repository("SELDANOR.Deploy.Calralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe") + " \" \" 0")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AgentTests.NewFolder()
             };
@@ -53,7 +53,7 @@ namespace SELDANOR.Deploy.Calralia.Tests
             string calls = Path.Combine(folder, "calls.log");
             var master = Start("mono", Repository("stubs", "DeployMaster", "bin", "Debug", "DeployMaster.exe") + " serve . calls.log", folder);
             Thread.Sleep(3000);
-            var agent = Start("mono-service", "--no-daemon -d:" + folder + " -l:" + Path.Combine(folder, "agent.lock") + " " + Repository("002_SELDANORDeployCalralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe"), folder);
+            var agent = Start("mono-service", "--no-daemon -d:" + folder + " -l:" + Path.Combine(folder, "agent.lock") + " " + Repository("SELDANOR.Deploy.Calralia", "bin", "Debug", "SELDANOR.Deploy.Calralia.exe"), folder);
             var web = new WebClient();
             try
             {
