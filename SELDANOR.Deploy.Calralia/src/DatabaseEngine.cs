@@ -96,17 +96,17 @@ namespace SELDANOR.Deploy.Calralia
                     }
 
                     var destinationFolder = Path.Combine(clientFtp.Environment, packageGenerationTaskId.ToString());
-                    var lastLoggedProcess = 10;
+                    var nextLoggedProgress = 10;
 
                     ftpClient.CreateDirectory(destinationFolder);
                     ftpClient.UploadFile(fullFileName, destinationFolder,
                         progress =>
                         {
-                            var currentPrecentage = (int)Math.Floor(progress);
-                            if (currentPrecentage >= lastLoggedProcess)
+                            var currentPercentage = (int)Math.Floor(progress);
+                            if (currentPercentage >= nextLoggedProgress)
                             {
-                                AddLog(taskId, $"Calralia: Upload progress: {currentPrecentage}%");
-                                lastLoggedProcess = currentPrecentage / 10 * 10 + 10;
+                                AddLog(taskId, $"Calralia: Upload progress: {currentPercentage}%");
+                                nextLoggedProgress = currentPercentage / 10 * 10 + 10;
                             }
                         }
                     );

@@ -38,7 +38,7 @@ namespace SELDANOR.Deploy.Calralia
             Log.Info("Will update databases for {0} applications.", installationComponentPlatformApplications != null ? installationComponentPlatformApplications.Count() : 0);
 
             Log.Info("Getting databases to update...");
-            var database = new SecurityManager(GetAdminConnectionString(ConnectionData));
+            var securityManager = new SecurityManager(GetAdminConnectionString(ConnectionData));
 
             var result = new List<CompanyDatabase>();
 
@@ -59,7 +59,7 @@ namespace SELDANOR.Deploy.Calralia
                             Database = db.Database,
                             Instance = db.Instance,
                             Username = db.Username,
-                            Password = database.Decode(db.Password)
+                            Password = securityManager.Decode(db.Password)
                         });
                     }
                 }
@@ -76,7 +76,7 @@ namespace SELDANOR.Deploy.Calralia
                         Database = db.Database,
                         Instance = db.Instance,
                         Username = db.Username,
-                        Password = database.Decode(db.Password)
+                        Password = securityManager.Decode(db.Password)
                     });
                 }
             }

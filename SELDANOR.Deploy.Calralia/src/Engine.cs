@@ -227,8 +227,8 @@ namespace SELDANOR.Deploy.Calralia
                 }
 
                 string connectionString = DatabasesManager.GetAdminConnectionString(request.ConnectionData);
-                ComponentsRepository c = new ComponentsRepository(connectionString);
-                var components = c.GetComponents(request.AgentId);
+                ComponentsRepository componentsRepository = new ComponentsRepository(connectionString);
+                var components = componentsRepository.GetComponents(request.AgentId);
 
                 if (components == null || components.Count == 0)
                 {
@@ -304,7 +304,7 @@ namespace SELDANOR.Deploy.Calralia
                             throw new HandledException("No command url configured for component " + agentComponent.Component.Name);
                         }
 
-                        ServiceConsumer c = new ServiceConsumer(url);
+                        ServiceConsumer serviceConsumer = new ServiceConsumer(url);
                         Dictionary<string, string> dataDict = new Dictionary<string, string>();
                         dataDict.Add("command", request.Command);
                         dataDict.Add("data", request.Data.ToString());
@@ -314,7 +314,7 @@ namespace SELDANOR.Deploy.Calralia
                         Log.Debug($"URL: {url}, Data: {request.Data}");
                         // An error carried in the response is rethrown so it follows the same path
                         // as a transport failure.
-                        Response<object> result = c.SendPostCommand<object>(null, "SendCommand", dataDict);
+                        Response<object> result = serviceConsumer.SendPostCommand<object>(null, "SendCommand", dataDict);
                         if (result.Exception != null)
                             throw result.Exception;
                         break;

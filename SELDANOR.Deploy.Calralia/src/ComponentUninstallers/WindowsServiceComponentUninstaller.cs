@@ -56,15 +56,15 @@ namespace SELDANOR.Deploy.Calralia.ComponentUninstallers
                 {
                     serviceFolderPath = Path.Combine(serviceFolderPath, component.DeployRelativePath);
                 }
-                string serviceName = component.Name;
+                string fileName = component.Name;
                 // The executable name gets the "SELDANOR." prefix only when DeployName has it and
                 // Name does not. For example, Name "Mailer" with DeployName "SELDANOR.Mailer" gives
                 // "SELDANOR.Mailer.exe".
                 if (!component.Name.StartsWith("SELDANOR") && component.DeployName.StartsWith("SELDANOR"))
                 {
-                    serviceName = "SELDANOR." + serviceName;
+                    fileName = "SELDANOR." + fileName;
                 }
-                string path = Path.Combine(serviceFolderPath, serviceName + ".exe");
+                string path = Path.Combine(serviceFolderPath, fileName + ".exe");
                 ServiceCommunicator.UninstallService(path);
 
                 if (Directory.Exists(serviceFolderPath))

@@ -35,19 +35,19 @@ namespace SELDANOR.Deploy.Calralia.SqlScriptsDeployer
         /// </summary>
         private string GetScriptFilesJoined(string files = null)
         {
-            string filesFromSettigns = files;
-            if (string.IsNullOrWhiteSpace(filesFromSettigns))
+            string filesFromSettings = files;
+            if (string.IsNullOrWhiteSpace(filesFromSettings))
             {
-                filesFromSettigns = ConfigurationManager.AppSettings["SQL:ScriptFiles"];
+                filesFromSettings = ConfigurationManager.AppSettings["SQL:ScriptFiles"];
             }
-            if (string.IsNullOrWhiteSpace(filesFromSettigns))
+            if (string.IsNullOrWhiteSpace(filesFromSettings))
             {
                 throw new HandledException("Please define a value for setting SQL:ScriptFiles.");
             }
 
             List<string> validFiles = new List<string>();
             // Names are split on commas only, so spaces after a comma stay part of the file name.
-            foreach (string fileName in filesFromSettigns.Split(',').ToList())
+            foreach (string fileName in filesFromSettings.Split(',').ToList())
             {
                 string filePath = fileName;
                 if (!Path.IsPathRooted(fileName))
