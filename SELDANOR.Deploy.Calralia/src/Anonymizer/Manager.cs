@@ -18,24 +18,19 @@ namespace SELDANOR.Deploy.Calralia.Anonymizer
         public static void DoWork(string instance, string database, string user, string password, bool isPM = true,
           int level = 1,bool deleteFiles = true)
         {
-            string DBinstanceName = instance;
-            string DBname = database;
-            string DBuser = user;
-            string DBPassword = password;
-            
-            var connData = new ConnectionData(DBinstanceName, DBname, DBuser, DBPassword);
+            var connData = new ConnectionData(instance, database, user, password);
             var backupManager = new BackupManager(connData);
 
             // Minute precision, so two runs on the same database within one minute get the same
             // name.
-            string newDatabaseName = DBname + "_Anon_" + DateTime.Now.ToString("yyyyMMdd_HHmm");
+            string newDatabaseName = database + "_Anon_" + DateTime.Now.ToString("yyyyMMdd_HHmm");
 
             try
             {                
                 Log.Info("New database is: " + newDatabaseName);
                 Log.Info("Backing up...");
 
-                string backupDb = backupManager.Backup(DBname, DBname);
+                string backupDb = backupManager.Backup(database, database);
                 // From here on the connection targets the copy, so the Anon procedures never run
                 // against the source database.
                 connData.Database = newDatabaseName;
@@ -75,7 +70,7 @@ namespace SELDANOR.Deploy.Calralia.Anonymizer
 
                 // Named after the source database, so each run replaces the previous file in
                 // Content.
-                var finalBackupPath = Path.Combine(Directory.GetCurrentDirectory(), "Content", DBname + ".bak");
+                var finalBackupPath = Path.Combine(Directory.GetCurrentDirectory(), "Content", database + ".bak");
 
                 // delete the existent backup from the server 
                 if (File.Exists(finalBackupPath))

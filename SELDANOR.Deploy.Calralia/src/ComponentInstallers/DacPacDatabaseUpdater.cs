@@ -104,7 +104,7 @@ namespace SELDANOR.Deploy.Calralia.ComponentInstallers
             // A null database name is sent as DBNull. The query then matches no row, so the method
             // returns false.
             var parameters = new List<SqlParameter> { new SqlParameter("@name", (object)InstallRequest.ConnectionData.Database ?? DBNull.Value) };
-            string exists = sqlConnector.RunQueryFirstValue(string.Format("SELECT name FROM master.dbo.sysdatabases where name = @name"), parameters) as string;
+            string exists = sqlConnector.RunQueryFirstValue("SELECT name FROM master.dbo.sysdatabases where name = @name", parameters) as string;
 
             // Compared ignoring case, as the server does, so a name that differs only in case
             // counts as existing.

@@ -39,8 +39,6 @@ namespace SELDANOR.Deploy.Calralia.ComponentUninstallers
                 return;
             }
 
-            WebApplicationComponent wac = new WebApplicationComponent(component);
-
             if (IISManager.ExistsApplication(siteName, component.DeployRelativePath))
             {
                 Log.Info("Removing IIS application...");
@@ -55,11 +53,11 @@ namespace SELDANOR.Deploy.Calralia.ComponentUninstallers
             // The folder path is built from the site's physical path and the relative path.
             // Forward slashes become backslashes, so "api/v1" maps to "...\api\v1". A blank
             // relative path resolves to the site root itself.
-            string siteDrectory = Path.Combine(IISManager.GetSitePhysicalPath(siteName), ((Component)wac).DeployRelativePath).Replace("/", "\\");
-            if (System.IO.Directory.Exists(siteDrectory))
+            string siteDirectory = Path.Combine(IISManager.GetSitePhysicalPath(siteName), component.DeployRelativePath).Replace("/", "\\");
+            if (System.IO.Directory.Exists(siteDirectory))
             {
                 Log.Info("Deleting files...");
-                System.IO.Directory.Delete(siteDrectory, true);
+                System.IO.Directory.Delete(siteDirectory, true);
                 Log.Info("Files deleted.");
             }
 

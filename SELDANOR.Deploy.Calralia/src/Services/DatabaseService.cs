@@ -13,8 +13,7 @@ namespace SELDANOR.Deploy.Calralia.Services
     {
         public Guid GenerateDatabasePackage(ConnectionData connectionData, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData)
         {
-            var package = DatabaseEngine.Instance.GenerateDatabasePackage(connectionData, strategy);
-            return package;
+            return DatabaseEngine.Instance.GenerateDatabasePackage(connectionData, strategy);
         }
 
         /// <summary>
@@ -22,8 +21,7 @@ namespace SELDANOR.Deploy.Calralia.Services
         /// </summary>
         public Guid InstallDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string processorUrl, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData, bool overwrite = false)
         {
-            var taskId = DatabaseEngine.Instance.InstallDatabasePackage(packageGenerationTaskId, connectionData, processorUrl, strategy, overwrite);
-            return taskId;
+            return DatabaseEngine.Instance.InstallDatabasePackage(packageGenerationTaskId, connectionData, processorUrl, strategy, overwrite);
         }
 
         public void DeleteDatabasePackage(Guid packageGenerationTaskId)
@@ -37,20 +35,17 @@ namespace SELDANOR.Deploy.Calralia.Services
         /// </summary>
         public TaskProgress GetTaskStatus(Guid taskId, int logIndex = 0)
         {
-            var taskProgress = DatabaseEngine.Instance.GetTaskStatus(taskId, logIndex);
-            return taskProgress;
+            return DatabaseEngine.Instance.GetTaskStatus(taskId, logIndex);
         }
 
         public Guid UploadPackageToFtp(Guid packageGenerationTaskId, ClientFTP connectionInfo)
         {
-            var taskId = DatabaseEngine.Instance.UploadPackageToFtp(packageGenerationTaskId, connectionInfo);
-            return taskId;
+            return DatabaseEngine.Instance.UploadPackageToFtp(packageGenerationTaskId, connectionInfo);
         }
 
         public Guid InstallFTPDatabasePackage(Guid packageGenerationTaskId, ConnectionData connectionData, string filePath, DatabaseDeploymentStrategy strategy = DatabaseDeploymentStrategy.UseSourceControlData, bool overwrite = false)
         {
-            var taskId = DatabaseEngine.Instance.InstallFTPDatabasePackage(packageGenerationTaskId, connectionData, filePath, strategy, overwrite);
-            return taskId;
+            return DatabaseEngine.Instance.InstallFTPDatabasePackage(packageGenerationTaskId, connectionData, filePath, strategy, overwrite);
         }
         public string GetFTPDatabaseRelativePath(Guid packageGenerationTaskId)
         {

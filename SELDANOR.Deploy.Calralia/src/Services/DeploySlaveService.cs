@@ -96,9 +96,7 @@ namespace SELDANOR.Deploy.Calralia.Services
 
         public VerificationMessage CheckSetting(VerifySettingsRequest setting)
         {
-            var manager = new SettingsVerificationManager();
-            var message = manager.CheckSetting(setting);
-            return message;
+            return new SettingsVerificationManager().CheckSetting(setting);
         }
 
         /// <summary>

@@ -12,8 +12,7 @@ namespace SELDANOR.Deploy.Calralia.Services
         [OperationBehavior(AutoDisposeParameters = true)]
         public Stream DownloadDatabasePackage(Guid taskId)
         {
-            var stream = DatabaseEngine.Instance.DownloadDatabasePackage(taskId);
-            return stream;
+            return DatabaseEngine.Instance.DownloadDatabasePackage(taskId);
         }
     }
 }
